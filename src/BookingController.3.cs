@@ -1,0 +1,8 @@
+using Microsoft.AspNetCore.Mvc;
+
+namespace BookingAPI.Controllers
+{
+    public partial class Booking : ControllerBase
+    {
+    }
+}
