@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using CoreDbUtility.CRMAPIModel;
-using CoreDbUtility.GlobalAirModel;
-using MCPG.CCA.Util;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Hosting;
@@ -15,26 +13,16 @@ using ServiceUtility.DTO;
 using ServiceUtility.Helpers;
 using ServiceUtility.Services;
 using ServiceUtility.Models;
-using ServiceUtility.Models.Indigo;
-using ServiceUtility.BookingServices.MerchantSummary;
 using Meal = Selletia.GDS.TBO.Entities.SSR.Meal;
 using Baggage = Selletia.GDS.TBO.Entities.SSR.Baggage;
 using ServiceUtility.BookingServices.BRBService;
-using ServiceUtility.GDS.AmadeusLite;
-using ServiceUtility.BookingServices.EmailForIndia;
 using Selletia.GDS.Payments.Enums;
 using BookingAPI.Controllers;
-using ServiceUtility.BookingServices.Mystifly;
-using Selletia.GDS.Amadeus;
-using ServiceUtility.BookingServices.EmailForAustralia;
-using ServiceUtility.BookingServices.EmailForIndiaMTI;
 using ServiceUtility.BookingServices.Payment;
 using Stripe;
 using ServiceUtility.Payments.ConnexPay;
-using Selletia.GDS.Tripjack;
 using ServiceUtility.Services.PhonePe;
 using ServiceUtility.IServices;
-using ServiceUtility.Services.Stripe;
 using ServiceUtility.BookingServices;
 using ServiceUtility.Services.SeatMap;
 
@@ -327,7 +315,7 @@ namespace BookingAPI.Controllers
                     await _crmService.AddBookingNote(bookingNote);
 
                     var encodedData = string.Format("{0}_{1}_{2}_{3}", txnId.Trim(), model.PortalID, bookingId, PaymentGateways.ConnexPay.ToString());
-                    var encdata = EncryptDecryptStr.EncryptByAES(encodedData);
+                    var encdata = DecryptStringAES.EncryptByAES(encodedData);
                     _logger.LogInformation("Encoded key for connex pay payment : " + encdata);
                     var paymentStr = new
                     {

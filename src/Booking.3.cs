@@ -43,13 +43,13 @@ namespace BookingAPI.Controllers
                 #region Default Portal configuration for Dev purpose
                 if (_env.IsDevelopment())
                 {
-                    _logger.LogInformation($"Booking is processing for portal {(PortalEnums)100} Id({100}) environment.");
+                    _logger.LogInformation($"Booking is processing for portal {(Portals)100} Id({100}) environment.");
                     request.PortalID = 93;
                 }
                 else
                 {
                     var currentPortalInfo = PortalSettings.Instance.Portals.FirstOrDefault(x => x.HostAddress.ToLower().Trim() == Domain);
-                    _logger.LogInformation($"Booking is processing for portal {(PortalEnums)request.PortalID} Id({request.PortalID}) environment.");
+                    _logger.LogInformation($"Booking is processing for portal {(Portals)request.PortalID} Id({request.PortalID}) environment.");
                     request.PortalID = currentPortalInfo.PortalId;
                 }
                
@@ -83,7 +83,7 @@ namespace BookingAPI.Controllers
                 #region : Assigning Intialisation for within this scope
                 if (_env.IsDevelopment() && (bookResponse.IsBookingError))
                 {
-                    _logger.LogInformation($"Returning error for dev env testing for portal {(PortalEnums)request.PortalID} Id({request.PortalID}) environment.");
+                    _logger.LogInformation($"Returning error for dev env testing for portal {(Portals)request.PortalID} Id({request.PortalID}) environment.");
                     _logger.LogError("Booking Error is : " + bookResponse.Error);
                     return bookResponse;
                 }

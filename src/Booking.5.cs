@@ -12,12 +12,8 @@ using Microsoft.Extensions.Configuration;
 using ServiceUtility.DTO;
 using Zop.GDS.TBO.Entities.FareQuote;
 using Newtonsoft.Json;
-using Zop.GDS.TBO.Entities.Book;
 using ServiceUtility.Helpers;
-using ServiceUtility.Helpers.TicketatingHelpers;
 using CoreDbUtility.CRMAPIModel;
-using Zop.RezLive.Entities.Search.Request;
-using Zop.RezLive.Entities.Search.Response;
 using Stripe.Radar;
 using Microsoft.AspNetCore.Mvc.Filters;
 using Microsoft.AspNetCore.Routing;
@@ -25,7 +21,6 @@ using PuppeteerSharp;
 using System.Text;
 using System.Security.Cryptography;
 using System.IO;
-using CoreDbUtility.GlobalAirModel;
 using System.Net.Http;
 
 namespace BookingAPI.Controllers

@@ -292,7 +292,7 @@ namespace BookingAPI.Controllers
         {
             if (!string.IsNullOrEmpty(htmlString))
             {
-                htmlString = htmlString.Replace("{appURL}", ServiceUtility.Helpers.HelperFunctions.GetPortalURLById(portalId)).
+                htmlString = htmlString.Replace("{appURL}", GetPortalURLById(portalId)).
                                         Replace("{appLogoURL}", ServiceUtility.Helpers.HelperFunctions.GetPortalLogoURL(portalId)).
                                         Replace("{applicationContactNumber}", ServiceUtility.Helpers.HelperFunctions.GetPortalDisplayContactNumber(portalId)).
                                         Replace("{appdomain}", ServiceUtility.Helpers.HelperFunctions.GetAppDomainName(portalId)).

@@ -7,38 +7,25 @@ using System.Text;
 using System.Threading.Tasks;
 using CoreDbUtility.CRMAPIModel;
 using EcommenceCore.Entities;
-using EcommenceCore.Entities.SystemModels;
-using EcommenceCore.Helpers;
-using EcommenceCore.Interface;
-using EcommenceCore.Services;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Configuration;
-using MCPG.CCA.Util;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
 using Stripe;
 using ServiceUtility;
 using ServiceUtility.AmadeusRef;
-using ServiceUtility.Configuration;
 using ServiceUtility.DTO;
-using ServiceUtility.DTO.Payment;
 using ServiceUtility.Entities;
 using ServiceUtility.Helpers;
 using ServiceUtility.IServices;
 using ServiceUtility.Services;
-using ConfigurationService = ServiceUtility.Services.ConfigurationService;
-using InvoiceService = ServiceUtility.Services.InvoiceService;
-using Payment = CoreDbUtility.CRMAPIModel.RequestPayload.Payment;
-using CoreDbUtility.Helper;
 using System.Security.Cryptography;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Hosting;
 using Newtonsoft.Json.Serialization;
 using Selletia.GDS;
 using Booking = CoreDbUtility.CRMAPIModel.Booking;
-using ServiceUtility.DTO.Payment.Enum;
 using ServiceUtility.Services.PhonePe;
-using ServiceUtility.DTO.Payment.RequestPayload.PhonePe;
 using Selletia.GDS.Payments.Enums;
 
 namespace BookingAPI.Controllers
@@ -52,7 +39,7 @@ namespace BookingAPI.Controllers
                 using (var client = new HttpClient())
                 {
                     //Start CRM Code
-                    string process = HelperFunctions.GetProcess(model.PortalID);
+                    string process = GetProcess(model.PortalID);
                     StringBuilder urlParameters = new StringBuilder("https://www.travel-portal.example/crm/api.php?process=" + process);
                     urlParameters.Append(string.Format("&status={0}", (string.IsNullOrEmpty(pnr)) ? 0 : 8));
                     urlParameters.Append("&crm_id=" + EncodeQueryValue(model.CRMId));
@@ -160,7 +147,7 @@ namespace BookingAPI.Controllers
                     var uriString = HelperFunctions.GetDomain(referer);
 
 
-                    string process = HelperFunctions.GetProcess(model.PortalID);
+                    string process = GetProcess(model.PortalID);
                     StringBuilder urlParameters = new StringBuilder("https://www.travel-portal.example/crm/api.php?process=" + process);
 
 
@@ -249,12 +236,6 @@ namespace BookingAPI.Controllers
                 _logger.LogError($"Error in sending data to CRM, Error: {ex.Message + ex.StackTrace}");
                 return false;
             }
-        }
-
-        private static string EncodeQueryValue(object value)
-        {
-            var text = value?.ToString();
-            return string.IsNullOrEmpty(text) ? string.Empty : Uri.EscapeDataString(text);
         }
 
         [HttpPost("TrackPaymentFailure")]
@@ -366,7 +347,7 @@ namespace BookingAPI.Controllers
                 return new { message = "Flight has been sold, please try another flight.", isSuccess = false };
             }
 
-            request.GDSName = GDS.Galileo.ToString();
+            request.GDSName = GDS.Galileo_1G.ToString();
             request.PortalID = model.PortalID;
             request.DummyTravellers = model.DummyTravellers;
             _logger.LogInformation(

@@ -5,8 +5,6 @@ using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Unicode;
 using System.Threading.Tasks;
-using BookingAPI.Common;
-using BookingAPI.Helpers;
 using ServiceUtility;
 using ServiceUtility.AmadeusRef;
 using ServiceUtility.BookingServices.BRBService;
@@ -23,12 +21,8 @@ using Zop.GDS.Payments.ConnexPay.Models.Sales;
 using ServiceUtility.Services;
 using Microsoft.Extensions.Hosting;
 using PuppeteerSharp;
-using ServiceUtility.HBAService;
-using ServiceUtility.HbaService.HbaAPI;
 using System.IO;
 using CoreDbUtility.CRMAPIModel;
-using ServiceUtility.Factories;
-using CoreDbUtility.GlobalAirModel;
 using ServiceUtility.Kiwi.Models;
 
 namespace BookingAPI.Controllers

@@ -13,22 +13,18 @@ using Microsoft.Extensions.Logging;
 using Microsoft.IdentityModel.Tokens;
 using Newtonsoft.Json;
 using ServiceUtility;
-using ServiceUtility.BargainFare;
-using ServiceUtility.Caching;
 using ServiceUtility.DTO;
 using ServiceUtility.Emailer;
 using ServiceUtility.Helpers;
-using ServiceUtility.Mappers;
-using ServiceUtility.PushNotifications;
-using ServiceUtility.Rules;
 using ServiceUtility.Settings;
-using Zop.GDS.Payments.Enums;
+using Selletia.GDS.Payments.Enums;
 
 namespace BookingAPI.Controllers
 {
     public partial class Booking : ControllerBase
     {
         //generate ticket.
+        [HttpPost("GenerateTicket")]
         public async Task<BookedFlightDetails> GenerateTicket(string id = "")
         {
             try
@@ -142,11 +138,11 @@ namespace BookingAPI.Controllers
                             {
                                 paymentSuccess = await _phonePeService.PhonePeStatusCheck(txnId);
                             }
-                            if (currentPaymentGateway.Equals(PaymentGateways.Payu.ToString()))
+                            if (currentPaymentGateway.Equals(PaymentGateways.PayU.ToString()))
                             {
                                 paymentSuccess = await _payuService.VerifyPayment(txnId);
                             }
-                            if (currentPaymentGateway.Equals(PaymentGateways.Pinlabs.ToString()))
+                            if (currentPaymentGateway.Equals(PaymentGateways.Pinelabs.ToString()))
                             {
                                 paymentSuccess = await _pinLabService.VerifySignature(txnId);
                             }

@@ -1,7 +1,6 @@
 using System.IO;
 using Microsoft.AspNetCore.Mvc;
 using ServiceUtility.Helpers;
-using ServiceUtility.ModelRequest;
 using Microsoft.Extensions.Logging;
 using ServiceUtility.DTO;
 using System.Collections.Generic;
@@ -10,8 +9,6 @@ using System;
 using System.Linq;
 using System.IO.Compression;
 using Newtonsoft.Json;
-using BookingApiUtility;
-using BookingApiUtility.Models;
 using System.Runtime.Serialization.Json;
 using Microsoft.AspNetCore.Http;
 using ServiceUtility.BookingServices.BRBService;
@@ -25,14 +22,12 @@ using ServiceUtility.Services;
 using ServiceUtility.TravelFusion;
 using ServiceUtility.IServices;
 using ServiceUtility.Kiwi;
-using CoreDbUtility.ViewModel;
 using CoreDbUtility.ValsarioModel;
 using PuppeteerSharp;
 using ServiceUtility.Services.PhonePe;
 using Zop.GDS.Payments.PayU.IServices;
 using ServiceUtility.Payments.ConnexPay;
-using static ServiceUtility.DTO.CommandCreatePNR;
-using ServiceUtility.Helpers.PDFConvert;
+using ServiceUtility.IServices.Superpnr;
 
 namespace BookingAPI.Controllers
 {
@@ -67,6 +62,7 @@ namespace BookingAPI.Controllers
         private readonly IPhonePeService _phonePeService;
         private readonly ServiceUtility.IServices.IndigoServices.IndigoService _indigoService;
         private readonly IPinLabService _pinLabService;
+        private readonly ISuperFaresService _superFaresService;
 
         /// <summary>
         /// Key values for the payment vendor
@@ -86,7 +82,7 @@ namespace BookingAPI.Controllers
             IHostEnvironment env, ITBOBroker tboBroker, IHttpContextAccessor httpContextAccessor, ICRMService cRMService, ITravelFusionBroker tfBroker,
             GDSMethods gDSMethods, IProcessedBookingService processedBookingService, GDSEmailFunctions gDSEmailFunctions, IKiwiBroker kiwiBroker, IValsaRioService valsaRiosService,
             IConfiguration configuration, ServiceUtility.AmadeusRef.IAmadeusBroker amadeusBrokerService,
-            IBRBService brbService, IDummyTicketService dummyTicketService, IConnexPaySale connexPaySaleService, IPayuService payuService, IPinLabService pinLabService, IPhonePeService phonePeService, ServiceUtility.IServices.IndigoServices.IndigoService indigoService)
+            IBRBService brbService, IDummyTicketService dummyTicketService, IConnexPaySale connexPaySaleService, IPayuService payuService, IPinLabService pinLabService, IPhonePeService phonePeService, ServiceUtility.IServices.IndigoServices.IndigoService indigoService, ISuperFaresService superFaresService)
         {
             _logger = logger;
             _amadeusBroker = amadeusBroker;
@@ -117,16 +113,16 @@ namespace BookingAPI.Controllers
             _pinLabService = pinLabService;
             _phonePeService = phonePeService;
             _indigoService = indigoService;
+            _superFaresService = superFaresService;
         }
 
         async Task<byte[]> GetAttachment(string html)
         {
-            await new BrowserFetcher().DownloadAsync(BrowserFetcher.DefaultRevision);
-
             Stream pdfData;
             await using var browser = await Puppeteer.LaunchAsync(new LaunchOptions
             {
                 Headless = true,
+                ExecutablePath = _config["ChromiumPath"],
                 Args = new[] { "--no-sandbox" }
             });
             await using var page = await browser.NewPageAsync();

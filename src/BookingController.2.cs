@@ -1,4 +1,3 @@
-using BookingAPI.Helpers;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Configuration;
 using Newtonsoft.Json;
@@ -14,7 +13,6 @@ using ServiceUtility.IServices;
 using ServiceUtility.Services;
 using ServiceUtility.Services.PhonePe;
 using CoreDbUtility.CRMAPIModel;
-using MCPG.CCA.Util;
 using Microsoft.Extensions.Logging;
 using PuppeteerSharp;
 using System;
@@ -22,7 +20,7 @@ using System.Collections.Generic;
 using System.Dynamic;
 using System.Linq;
 using System.Threading.Tasks;
-using Zop.GDS.Payments.Enums;
+using Selletia.GDS.Payments.Enums;
 using Zop.GDS.Payments.PayU.IServices;
 
 namespace BookingAPI.Controllers
@@ -66,12 +64,12 @@ namespace BookingAPI.Controllers
             if (dummyTicket == null)
                 return new { Message = "Booking not found", Success = false };
 
-            // Payment is verified only for PhonePe and PayU; any other gateway type leaves
-            // paymentDetail empty and the request ends as a payment error.
+            // Payment is verified only for PhonePe and HDFC, whose form is PayU's; any other gateway
+            // type leaves paymentDetail empty and the request ends as a payment error.
             string paymentDetail = string.Empty;
-            if (dummyTicket.GateWayType.Equals(PaymentGateways.PHONEPE.ToString()))
+            if (dummyTicket.GateWayType.Equals(PaymentGateways.PhonePe.ToString()))
                 paymentDetail = await _phonePeService.PhonePeStatusCheck(ticketId);
-            if (dummyTicket.GateWayType.Equals(PaymentGateways.PAYU.ToString()))
+            if (dummyTicket.GateWayType.Equals(PaymentGateways.HDFC.ToString()))
                 paymentDetail = await _payuService.VerifyPayment(transactionId);
             
             // This check follows the gateway call but comes before any note or booking, so a

@@ -10,37 +10,19 @@ using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
 using ServiceUtility;
 using ServiceUtility.DTO;
-using ServiceUtility.DTO.CMS.Minio;
-using ServiceUtility.DTO.CrmApi;
 using ServiceUtility.Helpers;
-using ServiceUtility.IServices.Minio;
-using ServiceUtility.IServices.Payment;
 using ServiceUtility.IServices.Superpnr;
 using ServiceUtility.Models;
-using ServiceUtility.Models.CRM;
-using ServiceUtility.Models.Flight;
-using ServiceUtility.Models.Payment;
 using ServiceUtility.Services;
-using ServiceUtility.Services.Payment;
 using ServiceUtility.Services.PhonePe;
-using ServiceUtility.Services.SuperPnr;
-using ServiceUtility.Services.TravelX;
-using static ServiceUtility.Helpers.FillRequest;
 using System.Dynamic;
 using Newtonsoft.Json.Linq;
-using ServiceUtility.DTO.Amadues;
 using ServiceUtility.DTO.Indigo;
 using ServiceUtility.IServices.IndigoServices;
-using ServiceUtility.Models.Indigo;
-using ServiceUtility.IServices.Flight.Ticketing;
-using ServiceUtility.IServices.Flight;
 using Microsoft.AspNetCore.Http;
 using Selletia.GDS.Payments;
 using Selletia.GDS.Payments.Enums;
-using Selletia.GDS.Payments.PaymentRequests;
-using ServiceUtility.DTO.Payment;
 using System.Security.Cryptography;
-using ServiceUtility.Helpers.Formatters;
 
 namespace BookingAPI.Controllers
 {
@@ -100,10 +82,10 @@ namespace BookingAPI.Controllers
                                 priceResponse.Meals.AddRange(indigoResponse.Meals);
                                 priceResponse.Baggages.AddRange(indigoResponse.Baggages);
                                 priceResponse.InfantPrice = indigoResponse.InfantPrice;
-                                if (multiSSR.GdsRequest.FareDetails.Any(x => x.PaxType == PaxType.INF))
+                                if (multiSSR.GdsRequest.FareDetails.Any(x => x.PaxType == PaxType.Infant))
                                 {
                                     priceResponse.InfantPrice = indigoResponse.InfantPrice +
-                                        multiSSR.GdsRequest.FareDetails.Where(x => x.PaxType == PaxType.INF).First().TotalFareAmount;
+                                        multiSSR.GdsRequest.FareDetails.Where(x => x.PaxType == PaxType.Infant).First().TotalFareAmount;
                                 }
                                 priceResponse.Rules = indigoResponse.Rules;
                                 priceResponse.TotalPrice = indigoResponse.TotalPrice;
@@ -135,10 +117,10 @@ namespace BookingAPI.Controllers
                             priceResponse.Meals.AddRange(indigoResponse.Meals);
                             priceResponse.Baggages.AddRange(indigoResponse.Baggages);
                             priceResponse.InfantPrice = indigoResponse.InfantPrice;
-                            if (multiSSR.GdsRequest.FareDetails.Any(x => x.PaxType == PaxType.INF))
+                            if (multiSSR.GdsRequest.FareDetails.Any(x => x.PaxType == PaxType.Infant))
                             {
                                 priceResponse.InfantPrice = indigoResponse.InfantPrice +
-                                    multiSSR.GdsRequest.FareDetails.Where(x => x.PaxType == PaxType.INF).First().TotalFareAmount;
+                                    multiSSR.GdsRequest.FareDetails.Where(x => x.PaxType == PaxType.Infant).First().TotalFareAmount;
                             }
                             priceResponse.Rules = indigoResponse.Rules;
                             priceResponse.TotalPrice = indigoResponse.TotalPrice; 
@@ -230,7 +212,7 @@ namespace BookingAPI.Controllers
                 int amount = 1000;
                 string mobileNumber = "9000000000";
                 redirectUrl = await _phonePeService.PhonePeMethod(123212, mobileNumber, amount, "Amadeus", userId, 50, null);
-                redirectUrl = EncryptDecryptStr.DecryptByAES(redirectUrl);
+                redirectUrl = DecryptStringAES.DecryptByAES(redirectUrl);
                 var res = new { data = redirectUrl };
                 return new JsonResult(res);
             }
@@ -244,7 +226,7 @@ namespace BookingAPI.Controllers
         private async Task<string> MakePayment(BookingRequest model, string txnId, int portalId, string crmId)
         {
             string url = HttpContext.Request.Headers["referer"].ToString();
-            string redirectUrl = HelperFunctions.GetPortalURLById(portalId);
+            string redirectUrl = GetPortalURLById(portalId);
 
             string hash_string = string.Empty;
 
@@ -354,7 +336,7 @@ namespace BookingAPI.Controllers
         [Route("send-pending-email/{id}")]
         public async Task<object> SendPendingBookingEmail(string id)
         {
-            BookingRequest request = await _superFareService.GetBookingRequest(id);
+            BookingRequest request = await _superFaresService.GetBookingRequest(id);
             request.Remarks = "Payment was not successfull";
             await SendPendingBooking(request);
             return Ok(true);
@@ -366,14 +348,14 @@ namespace BookingAPI.Controllers
         {
             if (isPaymentSubmit)
             {
-                var can = await _superFareService.CheckPaymentCanBeSubmitted(id);
+                var can = await _superFaresService.CheckPaymentCanBeSubmitted(id);
                 if (!can.CanProceed)
                 {
                     return can;
                 }
             }
 
-            var book = await _superFareService.FetchBookingResponse(id);
+            var book = await _superFaresService.FetchBookingResponse(id);
             return book;
         }
 

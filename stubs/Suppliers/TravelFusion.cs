@@ -1,0 +1,60 @@
+// Stand-in for the TravelFusion booking server (not rebuilt): it books a reference for each request and
+// hands the processed-booking record of each booking it makes to the project's own service.
+using System.Collections.Concurrent;
+using System.Linq;
+using System.Threading.Tasks;
+using CoreDbUtility.ValsarioModel;
+using Newtonsoft.Json;
+using ServiceUtility.DTO;
+using ServiceUtility.IServices;
+using ServiceUtility.TravelFusion;
+
+namespace Stubs.Suppliers
+{
+    public class TravelFusionBroker : ITravelFusionBroker
+    {
+        private static readonly ConcurrentDictionary<string, string> Bookings = new ConcurrentDictionary<string, string>();
+        private readonly IProcessedBookingService _processedBookingService;
+
+        public TravelFusionBroker(IProcessedBookingService processedBookingService)
+        {
+            _processedBookingService = processedBookingService;
+        }
+
+        // A flight that has left can't be booked; any other booking is made and ticketed later.
+        public BookedFlightDetails ProcessBooking(BookingRequest request)
+        {
+            if (StandInIds.HasDeparted(request.Contract))
+            {
+                return new BookedFlightDetails { IsBookingError = true, Error = "The flight has already departed.", Status = "Failed" };
+            }
+            var reference = "TF" + StandInIds.Number(new { request.Contract.Trips, request.PaymentDetail.Passangers, request.BookingDateTime });
+            Bookings[reference] = JsonConvert.SerializeObject(request);
+            _processedBookingService.Add(new ProcessedBooking { BookingReference = reference, Status = "BookingInProgress" });
+            return new BookedFlightDetails { BookingReferenceNumber = reference, Status = "BookingInProgress" };
+        }
+
+        public ProcessDetailResponse ProcessBookingDetail(ProcessDetailRequest request)
+        {
+            var record = _processedBookingService.Get(request.BookingReference);
+            return new ProcessDetailResponse { BookingReference = request.BookingReference, Status = record?.Status ?? "NotFound" };
+        }
+
+        public Task<(BookedFlightDetails bookingDetail, BookingRequest bookingRequest)> GetBookingDetail(string bookingRef)
+        {
+            var record = _processedBookingService.Get(bookingRef);
+            if (record == null || !Bookings.TryGetValue(bookingRef, out var json))
+            {
+                return Task.FromResult<(BookedFlightDetails, BookingRequest)>((new BookedFlightDetails { Status = "NotFound" }, null));
+            }
+            record.Status = "Succeeded";
+            _processedBookingService.Update(record);
+            var request = JsonConvert.DeserializeObject<BookingRequest>(json);
+            request.PNR = StandInIds.Pnr(bookingRef);
+            request.BookingId = record.BookingId?.ToString();
+            request.CRMId = request.BookingId;
+            var detail = new BookedFlightDetails { PNR = request.PNR, BookingReferenceNumber = bookingRef, Status = record.Status, Contract = request.Contract, Passangers = request.PaymentDetail.Passangers };
+            return Task.FromResult((detail, request));
+        }
+    }
+}
