@@ -81,16 +81,21 @@ namespace ServiceUtility.RapidOApi
 
 namespace ServiceUtility.Kiwi.Models
 {
+    // Kiwi's confirm-booking JSON: snake_case keys, its passengers named as in the webhook (BookingAPI.cs).
     public class ConfirmBookingRequest
     {
+        [Newtonsoft.Json.JsonProperty("booking_id")]
         public long BookingId { get; set; }
         public List<ConfirmBookingPassenger> Passengers { get; set; }
     }
 
     public class ConfirmBookingPassenger
     {
+        [Newtonsoft.Json.JsonProperty("name")]
         public string FirstName { get; set; }
+        [Newtonsoft.Json.JsonProperty("surname")]
         public string LastName { get; set; }
+        [Newtonsoft.Json.JsonProperty("gds_ticket_number")]
         public string TicketNumber { get; set; }
     }
 }
