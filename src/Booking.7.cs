@@ -276,7 +276,7 @@ namespace BookingAPI.Controllers
 
                         var data = new StringContent(json, Encoding.UTF8, "application/json");
 
-                        HttpResponseMessage responseMessage = await client.PostAsync("https://api-user.account-service.example/api/Account/AddPassword", data);
+                        HttpResponseMessage responseMessage = await client.PostAsync(_config.GetSection("AccountServiceBaseURL").Value + "api/Account/AddPassword", data);
                         string response = await responseMessage.Content.ReadAsStringAsync();
                         result = JsonConvert.DeserializeObject<UserAPIResponse>(response);
 
@@ -311,7 +311,7 @@ namespace BookingAPI.Controllers
 
                         var data = new StringContent(json, Encoding.UTF8, "application/json");
 
-                        HttpResponseMessage response = await client.PostAsync($"https://www.travel-portal.example/front-end/themes/tickets/ajax.php", data);
+                        HttpResponseMessage response = await client.PostAsync(_config.GetSection("MTITrackingBaseURL").Value + "front-end/themes/tickets/ajax.php", data);
                         return response.IsSuccessStatusCode;
                     }
 
