@@ -213,7 +213,9 @@ namespace ServiceUtility.Services
         {
             using var db = _dbFactory.CreateDbContext();
             var booking = await db.Bookings.FindAsync(int.Parse(id));
-            return JsonConvert.DeserializeObject<BookingRequest>(booking.BookingRequest);
+            var request = JsonConvert.DeserializeObject<BookingRequest>(booking.BookingRequest);
+            request.CRMId ??= booking.Id.ToString();
+            return request;
         }
 
         // A booking takes a payment only while it has no PNR and is not complete.
