@@ -42,6 +42,8 @@ namespace Stubs.Suppliers
             if (!response.SoldOut)
             {
                 response.PNR = StandInIds.Pnr(new { request.CRMId, request.Contract.Trips, Passangers = request.PaymentDetail?.Passangers?.Select(x => x.FirstName + " " + x.LastName) });
+                // Each trip's airline PNR, outbound (O) or inbound (I) by the trip's flight sequence.
+                response.Cancellation = new ServiceUtility.Cancellation { Trip = request.Contract.Trips.Select(t => new ServiceUtility.CancellationTrip { TripType = t.ListOfFlight.First().FlightSeqNo == 2 ? "I" : "O", AirlinePNR = StandInIds.Pnr(new { response.PNR, t.ListOfFlight.First().FlightNumber }) }).ToList() };
             }
             _searchLogService.Add(response.SessionId, "Amadeus", "BookFlight", request.Contract, response);
             return Task.FromResult(response);
