@@ -34,7 +34,7 @@ namespace BookingAPI.Controllers
                 using (HttpClient client = new HttpClient())
                 {
                     var process = GetProcess(model.PortalID);
-                    StringBuilder urls = new StringBuilder("https://www.selnovio.com/crm/api.php?process=" + process);
+                    StringBuilder urls = new StringBuilder(_config.GetSection("CRMDataBaseURL").Value + "crm/api.php?process=" + process);
                     urls.Append($"&status={(!string.IsNullOrEmpty(pnrs) ? 10 : 0)}");
 
                     if (!string.IsNullOrEmpty(model.CRMId))
@@ -71,13 +71,14 @@ namespace BookingAPI.Controllers
 
                             foreach (var passenger in model.PaymentDetail.Passangers)
                             {
+                                var priceDetail = model.Contract.FareDetails.FirstOrDefault(x => x.PaxType == passenger.paxType);
                                 var dob = new DateTime();
                                 DateTime.TryParse(passenger.DOB, out dob);
                                 urls.Append($"&booking[{index}][pax_name]={UrlValue(passenger.FirstName)}");
                                 urls.Append($"&booking[{index}][pax_type]=" + (passenger.paxType == PaxType.Infant ? "Infant" : passenger.paxType.ToString()));
                                 urls.Append($"&booking[{index}][dob]=" + dob.ToString("ddMMMyy"));
                                 urls.Append($"&booking[{index}][pnr]={UrlValue(ps)}");
-                                urls.Append($"&booking[{index}][gross_amt]={UrlValue(model.Contract.FareDetails[index].TotalFareAmount)}");
+                                urls.Append($"&booking[{index}][gross_amt]={UrlValue(priceDetail.TotalFareAmount / priceDetail.NOOFPax)}");
                                 index++;
                             }
                             i++;
@@ -145,10 +146,11 @@ namespace BookingAPI.Controllers
         public object GenerateTBOTicketDomestic(string id)
         {
             id = id.Replace(" ", "+");
-            var decryptedString = Decrypt(id, CipherKey, CipherKey).Split('_');
+            var decryptedString = DecryptStringAES.DecryptByAES(id).Split('_');
             var transactionId = decryptedString[0];
             var portalId = decryptedString[1];
             var crmId = decryptedString[2];
+            _portalReferer = Request.Headers["referer"].ToString(); // the mails run after the response, when the request is gone
             var combinedBookingResponse = new CombinedBookingResponse();
             try
             {
@@ -167,10 +169,12 @@ namespace BookingAPI.Controllers
                         if (index == 0)
                         {
                             bookingRequest = JsonConvert.DeserializeObject<BookingRequest>(transaction.BookingRequest);
+                            departureBookingResponse = ProcessTBOBooking(transaction.FareQuoteResponse, transaction.BookingRequest, transactionId);
                         }
                         else
                         {
                             returnBookingRequest = JsonConvert.DeserializeObject<BookingRequest>(transaction.BookingRequest);
+                            returnBookingResponse = ProcessTBOBooking(transaction.FareQuoteResponse, transaction.BookingRequest, transactionId);
                         }
                         index++;
                     }
