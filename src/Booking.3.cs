@@ -363,9 +363,11 @@ namespace BookingAPI.Controllers
             }
         }
 
+        private string _portalReferer;
+
         private string GetPortalLogoURL()
         {
-            string referURL = Request.Headers["referer"].ToString();
+            string referURL = _portalReferer ?? Request.Headers["referer"].ToString();
             _logger.LogInformation("Portal checking while sending email : " + referURL);
             referURL = referURL.Substring(0, referURL.Length - 1);
             string Domain = HelperFunctions.GetDomain(referURL).ToLower().Trim();
