@@ -18,9 +18,13 @@ namespace Stubs.Suppliers
             return new FareQuoteResponse { TraceId = request.TraceId, ResultIndex = request.ResultIndex, Passengers = request.Passengers };
         }
 
-        // A PNR and booking id for the quote, and one ticket number a passenger.
+        // A PNR and booking id for the quote, and one ticket number a passenger; no ticket without a quote.
         public TicketResponse GenerateTicket(string fareQuoteResponse, string bookingRequest)
         {
+            if (string.IsNullOrEmpty(fareQuoteResponse))
+            {
+                return new TicketResponse();
+            }
             var fareQuote = JsonConvert.DeserializeObject<FareQuoteResponse>(fareQuoteResponse);
             var seed = new { fareQuote.TraceId, fareQuote.ResultIndex };
             return new TicketResponse
