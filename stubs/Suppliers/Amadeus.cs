@@ -61,7 +61,7 @@ namespace Stubs.Suppliers
                 FlightNumber = f.FlightNumber,
                 FromCode = f.FromCode,
                 ToCode = f.ToCode,
-                Seats = Enumerable.Range(1, 5).SelectMany(row => "ABCDEF".Select(seat => $"{row}{seat}")).ToList(),
+                Seats = StandInIds.SeatNumbers(),
                 Price = seatPrice
             }).ToList();
             _searchLogService.Add(StandInIds.SearchId(request.Contract), "Amadeus", "SeatMap", request.Contract, seatMaps);

@@ -23,7 +23,7 @@ namespace Stubs.Suppliers
             var response = new PriceResponseModel { Success = flights.Count > 0, TotalPrice = fareTotal, InfantPrice = infants * InfantFee };
             foreach (var flight in flights)
             {
-                response.Seats.Add(new SeatMapData { FlightNumber = flight.FlightNumber, FromCode = flight.FromCode, ToCode = flight.ToCode, Seats = Enumerable.Range(1, 5).SelectMany(row => "ABCDEF".Select(seat => $"{row}{seat}")).ToList(), Price = 300m });
+                response.Seats.Add(new SeatMapData { FlightNumber = flight.FlightNumber, FromCode = flight.FromCode, ToCode = flight.ToCode, Seats = StandInIds.SeatNumbers(), Price = 300m });
                 response.Meals.Add(new Meal { FlightNumber = flight.FlightNumber, Code = "VGML", Price = 400m });
                 response.Baggages.Add(new Baggage { FlightNumber = flight.FlightNumber, Weight = 15, Price = 1800m });
             }

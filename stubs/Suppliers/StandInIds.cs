@@ -2,6 +2,7 @@
 // ids derived from the request they are given, and the payments a test has marked as made.
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
@@ -25,6 +26,9 @@ namespace Stubs.Suppliers
 
         // A search is the same flights on the same dates, whoever asks for them.
         public static string SearchId(DTContract contract) => Convert.ToHexString(Hash(contract.Trips.SelectMany(t => t.ListOfFlight).Select(f => new { f.FromCode, f.ToCode, f.FlightNumber, f.DepartureDate }))).Substring(0, 16).ToLower();
+
+        // Rows 1 to 5, seats A to F.
+        public static List<string> SeatNumbers() => Enumerable.Range(1, 5).SelectMany(row => "ABCDEF".Select(seat => $"{row}{seat}")).ToList();
 
         public static bool HasDeparted(DTContract contract) => contract.Trips.SelectMany(t => t.ListOfFlight)
             .Any(f => (DateTime.TryParse(f.DepartureDate, out var date) ? date : f.departeddate) < DateTime.UtcNow.Date);
