@@ -1,5 +1,6 @@
 // Stand-ins for the payment gateways (PhonePe, PayU, Pine Labs, ConnexPay): billing services that are
 // not rebuilt. They answer unpaid: a payment counts as made only when a test marks it in PaidTransactions.
+using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Threading.Tasks;
@@ -18,13 +19,17 @@ namespace Stubs.Suppliers
     public class PhonePeService : IPhonePeService
     {
         // The payment page of the transaction, encrypted as the callers expect; nothing to pay gets none.
+        // It returns to the success url of the booking, or of the dummy ticket (booking id 0) whose id is the transaction.
         public Task<string> PhonePeMethod(int bookingId, string mobileNumber, long amount, string gdsName, string transactionId, int portalId, string referer)
         {
             if (amount <= 0 || string.IsNullOrEmpty(mobileNumber))
             {
                 return Task.FromResult<string>(null);
             }
-            var url = $"https://pay.phonepe.example/transact?merchantTransactionId={transactionId}&amount={amount * 100}&mobileNumber={mobileNumber}&merchantOrderId={bookingId}&redirectUrl={referer}";
+            var returnUrl = bookingId == 0
+                ? $"{referer}api/dummy-payment-success?id={DecryptStringAES.EncryptByAES($"{transactionId}_{transactionId}")}"
+                : $"{referer}api/payment-success?id={DecryptStringAES.EncryptByAES($"{transactionId}_{portalId}_{bookingId}_{PaymentGateways.PhonePe}")}";
+            var url = $"https://pay.phonepe.example/transact?merchantTransactionId={transactionId}&amount={amount * 100}&mobileNumber={mobileNumber}&merchantOrderId={bookingId}&redirectUrl={Uri.EscapeDataString(returnUrl)}";
             return Task.FromResult(DecryptStringAES.EncryptByAES(url));
         }
 
@@ -44,7 +49,8 @@ namespace Stubs.Suppliers
             {
                 return Task.FromResult<object>(null);
             }
-            return Task.FromResult<object>(new ProcessPaymentResponse { redirect_url = $"https://pay.pinelabs.example/checkout?order={paymentData.TransactionId}&ref={paymentData.CRMId}&portal={paymentData.PortalId}&return={paymentData.Referer}" });
+            var returnUrl = $"{paymentData.Referer}api/payment-success?id={DecryptStringAES.EncryptByAES($"{paymentData.TransactionId}_{paymentData.PortalId}_{paymentData.CRMId}_{PaymentGateways.Pinelabs}")}";
+            return Task.FromResult<object>(new ProcessPaymentResponse { redirect_url = $"https://pay.pinelabs.example/checkout?order={paymentData.TransactionId}&ref={paymentData.CRMId}&portal={paymentData.PortalId}&return={Uri.EscapeDataString(returnUrl)}" });
         }
 
         public Task<string> VerifySignature(string transactionId) => Task.FromResult(PaidTransactions.BankReference(transactionId));

@@ -57,13 +57,14 @@ namespace BookingAPI.Tests
         [Fact]
         public async Task An_unpaid_PhonePe_ticket_gets_a_payment_error_and_a_note()
         {
-            await Pay("PhonePe", "unpaid@mail.example");
+            var page = DecryptStringAES.DecryptByAES((string)(await Pay("PhonePe", "unpaid@mail.example"))["redirectUrl"]);
+            var returnUrl = Uri.UnescapeDataString(page.Substring(page.LastIndexOf('=') + 1));
             var ticket = _api.Db(db => db.DummyTickets.Single(x => x.Email == "unpaid@mail.example"));
 
-            var result = await Post("ProcessDummyTicket?id=" + WebUtility.UrlEncode(DecryptStringAES.EncryptByAES(ticket.UniqueId + "_" + ticket.PaymentTransactionId)));
+            var result = await Post("ProcessDummyTicket?id=" + WebUtility.UrlEncode(returnUrl.Split("dummy-payment-success?id=")[1]));
 
             Assert.Equal("Payment detail not found", (string)result["message"]);
-            Assert.True(_api.Db(db => db.DummyTicketNotes.Any(x => x.DummyTicketId == ticket.Id && x.Note.Contains(ticket.PaymentTransactionId))));
+            Assert.True(_api.Db(db => db.DummyTicketNotes.Any(x => x.DummyTicketId == ticket.Id && x.Note.Contains(ticket.UniqueId))));
         }
 
         [Fact]

@@ -22,14 +22,12 @@ namespace BookingAPI.Tests
             var answer = JsonDocument.Parse(await response.Content.ReadAsStringAsync()).RootElement;
             var bookingId = int.Parse(answer.GetProperty("crmId").GetString());
             var txnId = _api.Db(db => db.Bookings.Find(bookingId).TransactionId);
-            if (gateway == "Razorpay")
-            {
-                // The id of the success url in the PayU form that MakePayment answers.
-                var form = JsonDocument.Parse(DecryptStringAES.DecryptByAES(answer.GetProperty("redirectUrl").GetString())).RootElement;
-                var successUrl = DecryptStringAES.DecryptByAES(form.GetProperty("optionalparam1").GetString());
-                return (bookingId, txnId, successUrl.Substring(successUrl.IndexOf("id=") + 3));
-            }
-            return (bookingId, txnId, DecryptStringAES.EncryptByAES($"{txnId}_50_{bookingId}_{gateway}"));
+            var page = DecryptStringAES.DecryptByAES(answer.GetProperty("redirectUrl").GetString());
+            // The success url of the PayU form that MakePayment answers, or the one the gateway's page returns to.
+            var successUrl = gateway == "Razorpay"
+                ? DecryptStringAES.DecryptByAES(JsonDocument.Parse(page).RootElement.GetProperty("optionalparam1").GetString())
+                : Uri.UnescapeDataString(page.Substring(page.LastIndexOf('=') + 1));
+            return (bookingId, txnId, successUrl.Substring(successUrl.IndexOf("id=") + 3));
         }
 
         private async Task<JsonElement> GenerateTicket(string id)
