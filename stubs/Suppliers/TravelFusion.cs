@@ -1,6 +1,5 @@
 // Stand-in for the TravelFusion booking server (not rebuilt): it books a reference for each request and
 // hands the processed-booking record of each booking it makes to the project's own service.
-using System.Collections.Concurrent;
 using System.Linq;
 using System.Threading.Tasks;
 using CoreDbUtility.ValsarioModel;
@@ -13,12 +12,13 @@ namespace Stubs.Suppliers
 {
     public class TravelFusionBroker : ITravelFusionBroker
     {
-        private static readonly ConcurrentDictionary<string, string> Bookings = new ConcurrentDictionary<string, string>();
         private readonly IProcessedBookingService _processedBookingService;
+        private readonly ICRMService _crmService;
 
-        public TravelFusionBroker(IProcessedBookingService processedBookingService)
+        public TravelFusionBroker(IProcessedBookingService processedBookingService, ICRMService crmService)
         {
             _processedBookingService = processedBookingService;
+            _crmService = crmService;
         }
 
         // A flight that has left can't be booked; any other booking is made and ticketed later.
@@ -29,7 +29,6 @@ namespace Stubs.Suppliers
                 return new BookedFlightDetails { IsBookingError = true, Error = "The flight has already departed.", Status = "Failed" };
             }
             var reference = "TF" + StandInIds.Number(new { request.Contract.Trips, request.PaymentDetail.Passangers, request.BookingDateTime });
-            Bookings[reference] = JsonConvert.SerializeObject(request);
             _processedBookingService.Add(new ProcessedBooking { BookingReference = reference, Status = "BookingInProgress" });
             return new BookedFlightDetails { BookingReferenceNumber = reference, Status = "BookingInProgress" };
         }
@@ -40,21 +39,23 @@ namespace Stubs.Suppliers
             return new ProcessDetailResponse { BookingReference = request.BookingReference, Status = record?.Status ?? "NotFound" };
         }
 
-        public Task<(BookedFlightDetails bookingDetail, BookingRequest bookingRequest)> GetBookingDetail(string bookingRef)
+        // The request is the one saved on the booking that the processed-booking record links to.
+        public async Task<(BookedFlightDetails bookingDetail, BookingRequest bookingRequest)> GetBookingDetail(string bookingRef)
         {
             var record = _processedBookingService.Get(bookingRef);
-            if (record == null || !Bookings.TryGetValue(bookingRef, out var json))
+            var booking = record?.BookingId == null ? null : await _crmService.GetBookingDetailById(record.BookingId.Value);
+            if (booking?.BookingRequest == null)
             {
-                return Task.FromResult<(BookedFlightDetails, BookingRequest)>((new BookedFlightDetails { Status = "NotFound" }, null));
+                return (new BookedFlightDetails { Status = "NotFound" }, null);
             }
             record.Status = "Succeeded";
             _processedBookingService.Update(record);
-            var request = JsonConvert.DeserializeObject<BookingRequest>(json);
+            var request = JsonConvert.DeserializeObject<BookingRequest>(booking.BookingRequest);
             request.PNR = StandInIds.Pnr(bookingRef);
-            request.BookingId = record.BookingId?.ToString();
+            request.BookingId = booking.Id.ToString();
             request.CRMId = request.BookingId;
-            var detail = new BookedFlightDetails { PNR = request.PNR, BookingReferenceNumber = bookingRef, Status = record.Status, Contract = request.Contract, Passangers = request.PaymentDetail.Passangers };
-            return Task.FromResult((detail, request));
+            var detail = new BookedFlightDetails { PNR = request.PNR, BookingId = booking.Id, BookingReferenceNumber = bookingRef, Status = record.Status, Contract = request.Contract, Passangers = request.PaymentDetail.Passangers };
+            return (detail, request);
         }
     }
 }

@@ -95,7 +95,11 @@ namespace BookingAPI.Tests
 
             var pnr = (string)JObject.Parse(response)["pnr"];
             Assert.False(string.IsNullOrEmpty(pnr));
-            Assert.Equal(pnr, _api.Db(db => db.Bookings.Single(x => x.Id == id).Pnr));
+            Assert.Equal(id, (int)JObject.Parse(response)["bookingId"]);
+            var saved = _api.Db(db => db.Bookings.Single(x => x.Id == id));
+            Assert.Equal(pnr, saved.Pnr);
+            Assert.Equal("TBO", (string)JObject.Parse(saved.BookingRequest)["BookingSupplier"]);
+            Assert.Equal("TBO", _api.Db(db => db.MerchantSummaries.Single(x => x.BookingId == id).Merchant));
             Assert.Contains("Auto Payment", _api.Db(db => db.BookingNotes.Where(x => x.BookingId == id).Select(x => x.Note).ToList()));
         }
     }
