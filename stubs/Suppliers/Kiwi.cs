@@ -1,5 +1,6 @@
-// Stand-in for the Kiwi booking server (not rebuilt): ids derived from the request, every call logged
+// Stand-in for the Kiwi booking server (not rebuilt): a new id for each booking made, every call logged
 // under the session id it hands back; confirmation and tickets go to the project's own Kiwi service.
+using System;
 using System.Threading.Tasks;
 using CoreDbUtility.CRMAPIModel;
 using ServiceUtility.DTO;
@@ -31,7 +32,8 @@ namespace Stubs.Suppliers
             }
             else
             {
-                var seed = new { sessionId, request.PaymentDetail?.Passangers, request.PaymentDetail?.BillingDetails?.ContactDetail?.Email };
+                // Each booking made is a new one, even of the same flights for the same customer.
+                var seed = new { sessionId, request.PaymentDetail?.Passangers, request.PaymentDetail?.BillingDetails?.ContactDetail?.Email, Booking = Guid.NewGuid() };
                 response.KiwiBookingId = StandInIds.Number(seed);
                 response.TransactionId = StandInIds.Pnr(new { seed, Transaction = true }).ToLower();
                 response.Status = "Pending";
