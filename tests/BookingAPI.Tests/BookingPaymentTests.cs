@@ -123,9 +123,13 @@ namespace BookingAPI.Tests
             var txnId = _api.Db(db => db.Bookings.Find(BookingId(booking)).TransactionId);
 
             await _api.Client().PostAsync($"api/Booking/TrackPaymentFailure?id={txnId}&error=Card%20refused%20T1", null);
+            // A booking without a transaction, as Generate-CrmId makes, is not one an empty id finds.
+            await _api.Client("https://www.prirono.com/").PostAsync("api/Booking/Generate-CrmId", ApiFixture.Json(new { portalID = 0 }));
+            await _api.Client().PostAsync("api/Booking/TrackPaymentFailure?id=&error=No%20id%20T1", null);
 
             Assert.Contains(_api.Db(db => db.BookingNotes.ToList()), x => x.BookingId == BookingId(booking) && x.Note == "Card refused T1");
             Assert.Single(_api.Mails(), x => x.Contains("Card refused T1") && x.Contains("Payment Failed for Pay U -" + BookingId(booking)));
+            Assert.DoesNotContain(_api.Db(db => db.BookingNotes.ToList()), x => x.Note == "No id T1");
         }
 
         [Fact]

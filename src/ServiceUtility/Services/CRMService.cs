@@ -109,6 +109,10 @@ namespace ServiceUtility.Services
 
         public async Task<Booking> GetBookingDetailByUniqueId(string uniqueId)
         {
+            if (string.IsNullOrEmpty(uniqueId))
+            {
+                return null;
+            }
             using var db = _dbFactory.CreateDbContext();
             return await db.Bookings.FirstOrDefaultAsync(x => x.TransactionId == uniqueId);
         }
