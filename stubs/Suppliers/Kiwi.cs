@@ -33,7 +33,7 @@ namespace Stubs.Suppliers
             else
             {
                 // Each booking made is a new one, even of the same flights for the same customer.
-                var seed = new { sessionId, request.PaymentDetail?.Passangers, request.PaymentDetail?.BillingDetails?.ContactDetail?.Email, Booking = Guid.NewGuid() };
+                var seed = Guid.NewGuid();
                 response.KiwiBookingId = StandInIds.Number(seed);
                 response.TransactionId = StandInIds.Pnr(new { seed, Transaction = true }).ToLower();
                 response.Status = "Pending";

@@ -1,6 +1,5 @@
 // Stand-in for the TravelFusion booking server (not rebuilt): it books a reference for each request and
 // hands the processed-booking record of each booking it makes to the project's own service.
-using System.Linq;
 using System.Threading.Tasks;
 using CoreDbUtility.ValsarioModel;
 using Newtonsoft.Json;
