@@ -42,15 +42,15 @@ namespace BookingAPI.Controllers
 
             _logger.LogInformation("Referer Found Before => " + referer);
 
-            if (model.PortalID == 104)
+            if (model.PortalID == 104 && referer.StartsWith("https://www.valsarios.example/"))
             {
                 referer = "https://www.valsarios.example/in";
             }
-            else if (model.PortalID == 105)
+            else if (model.PortalID == 105 && referer.StartsWith("https://www.priteza.example/"))
             {
                 referer = "https://www.priteza.example/in";
             }
-            else if (model.PortalID == 106)
+            else if (model.PortalID == 106 && referer.StartsWith("https://www.priteza.example/"))
             {
                 referer = "https://www.priteza.example/es";
             }

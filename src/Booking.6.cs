@@ -326,11 +326,11 @@ namespace BookingAPI.Controllers
             }
             else
             {
-                url = url.Substring(0, url.Length - 1);
+                url = url.TrimEnd('/');
                 var domain = HelperFunctions.GetDomain(url).ToLower().Trim();
                 var portalInfo = PortalSettings.Instance.Portals.FirstOrDefault(x => x.HostAddress.ToLower().Trim() == domain);
-                req.PortalID = portalInfo.PortalId;
-                portalId = portalInfo.PortalId;
+                req.PortalID = portalInfo?.PortalId ?? 0;
+                portalId = req.PortalID;
             }
 
             if (discount.HasValue)

@@ -89,6 +89,20 @@ namespace BookingAPI.Tests
         }
 
         [Fact]
+        public async Task BookFlightAndPayment_takes_the_portal_the_referer_allows()
+        {
+            var foreign = await _api.Client("https://www.nowhere.example/").PostAsync("api/Booking/BookFlightAndPayment", ApiFixture.Json(Booking(104, "PhonePe", email: "foreign104@b.example")));
+            await Post("BookFlightAndPayment", Booking(104, "PhonePe", email: "own104@b.example"), "https://www.valsarios.example/");
+            // A listed site that is no portal's books without one.
+            await Post("BookFlightAndPayment", Booking(0, "PhonePe", email: "noportal@b.example"), "https://www.prirono.example/");
+
+            Assert.Equal(HttpStatusCode.NoContent, foreign.StatusCode);
+            Assert.False(_api.Db(db => db.Bookings.Any(x => x.Email == "foreign104@b.example")));
+            Assert.Equal(104, _api.Db(db => db.Bookings.Single(x => x.Email == "own104@b.example").PortalId));
+            Assert.Equal(0, _api.Db(db => db.Bookings.Single(x => x.Email == "noportal@b.example").PortalId));
+        }
+
+        [Fact]
         public async Task GenerateCrmId_takes_the_portal_from_the_referer()
         {
             var answer = await _api.Client("https://www.prirono.com/").PostAsync("api/Booking/Generate-CrmId", ApiFixture.Json(new { portalID = 0, paymentDetail = new { billingDetails = new { contactDetail = new { email = "crm@b.example", contactNo = "98" } } } }));

@@ -60,9 +60,10 @@ namespace ServiceUtility.Helpers
 
         public static string GetAppNamebyPortalId(int portalId) => ((Portals)portalId).ToString();
 
+        // No domain for a missing or unreadable url, such as a request that sent no referer.
         public static string GetDomain(string url)
         {
-            var host = new Uri(url).Host;
+            var host = Uri.TryCreate(url, UriKind.Absolute, out var uri) ? uri.Host : string.Empty;
             return host.StartsWith("www.") ? host.Substring(4) : host;
         }
 
