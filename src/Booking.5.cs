@@ -89,7 +89,7 @@ namespace BookingAPI.Controllers
                     using (HttpContent content = res.Content)
                     {
                         var data = await content.ReadAsStringAsync();
-                        if (data != null)
+                        if (res.IsSuccessStatusCode)
                         {
                             _logger.LogInformation("Domestic data sent to CRM and data returned from CRM is: " + data);
                             return true;
@@ -137,6 +137,13 @@ namespace BookingAPI.Controllers
         {
             var text = value?.ToString();
             return string.IsNullOrEmpty(text) ? string.Empty : Uri.EscapeDataString(text);
+        }
+
+        // Posts the url's query as a form body, so that card data is kept out of the url.
+        private static Task<HttpResponseMessage> PostQueryAsForm(HttpClient client, string url)
+        {
+            var parts = url.Split('?', 2);
+            return client.PostAsync(parts[0], new StringContent(parts[1], Encoding.UTF8, "application/x-www-form-urlencoded"));
         }
 
         //Ticket Generate
@@ -497,11 +504,11 @@ namespace BookingAPI.Controllers
                     }
 
 
-                    using (HttpResponseMessage res = await client.GetAsync(urls.ToString()))
+                    using (HttpResponseMessage res = await PostQueryAsForm(client, urls.ToString()))
                     using (HttpContent content = res.Content)
                     {
                         var data = await content.ReadAsStringAsync();
-                        if (data != null)
+                        if (res.IsSuccessStatusCode)
                         {
                             if (!string.IsNullOrEmpty(pnr))
                             {

@@ -256,7 +256,7 @@ namespace BookingAPI.Controllers
                     url.Append(String.Format("&add[ip]={0}", EncodeQueryValue(_httpContextAccessor.HttpContext.Request.Headers["X-Forwarded-For"].ToString())));
                     url.Append("&id=" + EncodeQueryValue(crmId));
                     url.Append("&task=chargePayment");
-                    using (var res = await client.GetAsync(url.ToString()))
+                    using (var res = await PostQueryAsForm(client, url.ToString()))
                     {
                         using (HttpContent content = res.Content)
                         {

@@ -107,13 +107,13 @@ namespace BookingAPI.Controllers
 
                     }
 
-                    using (HttpResponseMessage res = await client.GetAsync(urlParameters.ToString()))
+                    using (HttpResponseMessage res = await PostQueryAsForm(client, urlParameters.ToString()))
                     {
                         using (HttpContent content = res.Content)
                         {
                             var responseCRM = await content.ReadAsStringAsync();
 
-                            if (responseCRM != null)
+                            if (res.IsSuccessStatusCode)
                             {
                                 if (sendEmailToCustomer)
                                 {
@@ -222,7 +222,7 @@ namespace BookingAPI.Controllers
                         {
                             var responseCRM = await content.ReadAsStringAsync();
 
-                            if (responseCRM != null)
+                            if (res.IsSuccessStatusCode)
                             {
                                 return true;
                             }
