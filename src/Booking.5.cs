@@ -50,24 +50,24 @@ namespace BookingAPI.Controllers
                     {
                         var pnr = pnrs.Split(',');
                         int i = 0;
+                        int index = 0;
                         foreach (var ps in pnr) // pnr loop
                         {
-                            int index = 0;
                             if (i > 0)
                             {
                                 model = returnFlight;
                             }
                             var from = model.Contract.Trips[0].ListOfFlight[0].FromCode;
                             var to = model.Contract.Trips[0].ListOfFlight[model.Contract.Trips[0].ListOfFlight.Count - 1].ToCode;
-                            urls.Append($"&pnr[dated]={DateTime.Now.ToString("yyyy-MM-dd")}");
-                            urls.Append($"&pnr[from]={UrlValue(from)}");
-                            urls.Append($"&pnr[to]={UrlValue(to)}");
-                            urls.Append($"&pnr[depart]={DateTime.Parse(model.Contract.Trips[0].ListOfFlight[0].DepartureDate).ToString("dd/MM/yyyy").Replace("-", "/")}");
-                            urls.Append($"&pnr[return]={(model.Contract.Trips.Count() > 1 ? DateTime.Parse(model.Contract.Trips[1].ListOfFlight[0].DepartureDate).ToString("dd/MM/yyyy").Replace("-", "/") : "")}");
-                            urls.Append($"&pnr[pnr]={UrlValue(ps)}");
-                            urls.Append($"&pnr[supplier]=TBO");
-                            urls.Append($"&pnr[airline]={UrlValue(model.Contract.Trips[0].ListOfFlight[0].MarketingCarrier ?? model.Contract.Trips[0].ListOfFlight[0].OperatingCarrier)}");
-                            urls.Append($"&pnr[cabin]={UrlValue(GetCabinByCode(model.Contract.Trips[0].ListOfFlight[0].ClassOfService))}");
+                            urls.Append($"&pnr[{i}][dated]={DateTime.Now.ToString("yyyy-MM-dd")}");
+                            urls.Append($"&pnr[{i}][from]={UrlValue(from)}");
+                            urls.Append($"&pnr[{i}][to]={UrlValue(to)}");
+                            urls.Append($"&pnr[{i}][depart]={DateTime.Parse(model.Contract.Trips[0].ListOfFlight[0].DepartureDate).ToString("dd/MM/yyyy").Replace("-", "/")}");
+                            urls.Append($"&pnr[{i}][return]={(model.Contract.Trips.Count() > 1 ? DateTime.Parse(model.Contract.Trips[1].ListOfFlight[0].DepartureDate).ToString("dd/MM/yyyy").Replace("-", "/") : "")}");
+                            urls.Append($"&pnr[{i}][pnr]={UrlValue(ps)}");
+                            urls.Append($"&pnr[{i}][supplier]=TBO");
+                            urls.Append($"&pnr[{i}][airline]={UrlValue(model.Contract.Trips[0].ListOfFlight[0].MarketingCarrier ?? model.Contract.Trips[0].ListOfFlight[0].OperatingCarrier)}");
+                            urls.Append($"&pnr[{i}][cabin]={UrlValue(GetCabinByCode(model.Contract.Trips[0].ListOfFlight[0].ClassOfService))}");
 
                             foreach (var passenger in model.PaymentDetail.Passangers)
                             {
@@ -459,7 +459,8 @@ namespace BookingAPI.Controllers
                             urls.Append(string.Format("&booking[{0}][pax_name]={1}", index, UrlValue(passenger.FirstName + " " + (!string.IsNullOrWhiteSpace(passenger.MiddleName) ? passenger.MiddleName + " " : "") + passenger.LastName)));
                             urls.Append(string.Format("&booking[{0}][pax_type]=", index) + (passenger.paxType == PaxType.Infant ? "Infant" : passenger.paxType.ToString()));
                             urls.Append(string.Format("&booking[{0}][dob]=", index) + dob.ToString("ddMMMyy"));
-                            urls.Append(string.Format("&booking[{0}][gross_amt]={1}", index, UrlValue(model.Contract.FareDetails[index].TotalFareAmount)));
+                            var priceDetail = model.Contract.FareDetails.FirstOrDefault(x => x.PaxType == passenger.paxType);
+                            urls.Append(string.Format("&booking[{0}][gross_amt]={1}", index, UrlValue(priceDetail.TotalFareAmount / priceDetail.NOOFPax)));
                             urls.Append(string.Format("&booking[{0}][pnr]={1}", index, UrlValue(pnr)));
                             index++;
 

@@ -203,12 +203,13 @@ namespace BookingAPI.Controllers
 
                         foreach (var item in model.PaymentDetail.Passangers)
                         {
+                            var priceDetail = model.Contract.FareDetails.FirstOrDefault(x => x.PaxType == item.paxType);
                             DateTime.TryParse(item.DOB, out DateTime dateOfBirth);
                             urlParameters.Append($"&booking[{pCount}][pax_name]={EncodeQueryValue(item.FirstName)}");
                             urlParameters.Append($"&booking[{pCount}][pax_type]=" + ((item.paxType == PaxType.Infant) ? "Infant" : item.paxType.ToString()));
                             urlParameters.Append($"&booking[{pCount}][dob]=" + dateOfBirth.ToString("ddMMMyy"));
                             urlParameters.Append($"&booking[{pCount}][pnr]=" + EncodeQueryValue(pnr));
-                            urlParameters.Append($"&booking[{pCount}][gross_amt]=" + model.Contract.FareDetails[pCount].TotalFareAmount);
+                            urlParameters.Append($"&booking[{pCount}][gross_amt]=" + priceDetail.TotalFareAmount / priceDetail.NOOFPax);
                             pCount++;
                         }
 

@@ -95,7 +95,8 @@ namespace BookingAPI.Tests
             Assert.Contains(mails, x => x.Contains("To: ticket@rt.example"));
             Assert.Contains(mails, x => x.Contains("ops.one@ticketagency.example"));
             Assert.All(mails, x => Assert.Contains("application/pdf", x));
-            Assert.Contains(ExternalHosts.Program.CrmCalls, x => x.Contains("pnr[pnr]=" + pnrs[1]) && x.Contains("booking[2][gross_amt]=3500"));
+            // Each leg's PNR under its own keys, and the passengers of both legs.
+            Assert.Contains(ExternalHosts.Program.CrmCalls, x => x.Contains("pnr[0][pnr]=" + pnrs[0]) && x.Contains("pnr[1][pnr]=" + pnrs[1]) && x.Contains("booking[2][gross_amt]=3500") && x.Contains("booking[5][pnr]=" + pnrs[1]));
         }
 
         [Fact]
