@@ -369,7 +369,7 @@ namespace BookingAPI.Controllers
         {
             string referURL = _portalReferer ?? Request.Headers["referer"].ToString();
             _logger.LogInformation("Portal checking while sending email : " + referURL);
-            referURL = referURL.Substring(0, referURL.Length - 1);
+            referURL = referURL.TrimEnd('/');
             string Domain = HelperFunctions.GetDomain(referURL).ToLower().Trim();
             switch (Domain)
             {

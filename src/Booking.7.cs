@@ -143,7 +143,7 @@ namespace BookingAPI.Controllers
                 {
                     //Start CRM Code
                     var referer = HttpContext.Request.Headers["referer"].ToString();
-                    referer = referer.Substring(0, referer.Length - 1);
+                    referer = referer.TrimEnd('/');
                     var uriString = HelperFunctions.GetDomain(referer);
 
 
