@@ -419,9 +419,10 @@ namespace BookingAPI.Controllers
 
             /* 
                 * check if exception has occured while 
-                * creating payload object. 
+                * creating payload object, or if no
+                * gateway gave a url. 
             */
-            if (url == null)
+            if (string.IsNullOrEmpty(url))
             {
                 return new { message = "Payment could not be processed please try again.", isSuccess = false };
             }

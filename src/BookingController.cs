@@ -219,7 +219,7 @@ namespace BookingAPI.Controllers
             catch (Exception ex)
             {
                 _logger.LogInformation("Error in Payment of 1000");
-                return null;
+                return StatusCode(500, "Error in Payment of 1000");
             }
         }
 
