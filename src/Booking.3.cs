@@ -27,6 +27,7 @@ namespace BookingAPI.Controllers
         [Route("ProcessBooking")]
         public async System.Threading.Tasks.Task<BookedFlightDetails> ProcessBooking([FromBody] BookingRequest request)
         {
+            BookedFlightDetails bookResponse = null;
             try
             {
                 _logger.LogInformation("Booking is processing in " + _env.EnvironmentName + " environment.");
@@ -66,7 +67,7 @@ namespace BookingAPI.Controllers
 
                 #region Book from Travel Fussion
                 _logger.LogInformation("Starting actual booking flow");
-                var bookResponse = _tfBroker.ProcessBooking(request);
+                bookResponse = _tfBroker.ProcessBooking(request);
                 bookResponse.BaggageTotal= request.BaggageTotal;
 
                 #endregion
@@ -143,7 +144,7 @@ namespace BookingAPI.Controllers
                 if (bookResponse.Status != null && bookResponse.Status.ToLower() == "succeeded")
                 {
                     _logger.LogInformation($"Booking({bookingID}) has been success and saving response as process completed: {bookResponse}");
-                    await _crmService.UpdateCurrentBooking(bookingID, bookResponse.PNR, newBookingResponse.BookingReferenceNumber);
+                    await _crmService.UpdateCurrentBooking(bookingID, bookResponse.PNR, bookResponse.BookingReferenceNumber);
                 }
 
                 #endregion
@@ -185,6 +186,7 @@ namespace BookingAPI.Controllers
             catch (Exception ex)
             {
                 _logger.LogError(ex.ToString());
+                _emailSender.SendErrorMail($"ProcessBooking => {ex} => Booking reference: {bookResponse?.BookingReferenceNumber}", "Error in ProcessBooking");
                 return null;
             }
 
@@ -206,7 +208,8 @@ namespace BookingAPI.Controllers
             if (!string.IsNullOrEmpty(bookingDetail.PNR))
             {
                 var getBooking = _processedBookingService.Get(bookingRef);
-                await _crmService.UpdateCurrentBooking(getBooking.BookingId.Value, bookingDetail.PNR, bookingRef, Newtonsoft.Json.JsonConvert.SerializeObject(bookingRequest));
+                if (getBooking?.BookingId != null)
+                    await _crmService.UpdateCurrentBooking(getBooking.BookingId.Value, bookingDetail.PNR, bookingRef, Newtonsoft.Json.JsonConvert.SerializeObject(bookingRequest));
             }
 
             _gDSMethods.SavePriceSummary(bookingRequest);

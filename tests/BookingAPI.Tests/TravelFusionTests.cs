@@ -1,5 +1,6 @@
 using System.Linq;
 using System.Net;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -60,6 +61,21 @@ namespace BookingAPI.Tests
 
             Assert.Equal(HttpStatusCode.NoContent, response.StatusCode);
             Assert.False(_api.Db(db => db.Bookings.Any(x => x.Email == "np@b.example")));
+        }
+
+        [Fact]
+        public async Task A_booking_that_fails_after_the_supplier_booked_it_mails_the_reference()
+        {
+            var request = JObject.FromObject(Request("TF106", "late@b.example"));
+            request["crmId"] = "crm-106";
+
+            var response = await _api.Client(Prirono).PostAsync("api/Booking/ProcessBooking", ApiFixture.Json(request));
+
+            Assert.Equal(HttpStatusCode.NoContent, response.StatusCode);
+            // The mail is quoted-printable: soft line breaks and '=' written as "=3D".
+            var mail = Assert.Single(_api.Mails().Select(x => x.Replace("=\r\n", "").Replace("=3D", "=")), x => x.Contains("Subject: Error in ProcessBooking") && x.Contains("'crm-106'"));
+            var reference = Regex.Match(mail, "Booking reference: (TF[0-9]+)").Groups[1].Value;
+            Assert.True(_api.Db(db => db.ProcessedBookings.Any(x => x.BookingReference == reference)));
         }
 
         [Fact]
