@@ -283,9 +283,9 @@ namespace BookingAPI.Controllers
             {
                 responsefareQuote2 = ProcessTBOBooking(model.ReturnFlight);
 
-                if (responsefareQuote2 != null && airticketStatus == false)
+                if (responsefareQuote2 == null)
                 {
-                    airticketStatus = false;
+                    airticketStatus = true;
                 }
             }
             if (airticketStatus == false)

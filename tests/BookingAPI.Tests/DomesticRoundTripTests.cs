@@ -73,6 +73,18 @@ namespace BookingAPI.Tests
         }
 
         [Fact]
+        public async Task BookCombinedFlight_whose_return_leg_gets_no_fare_quote_takes_no_payment()
+        {
+            // TBO quotes no leg without passengers.
+            var returnLeg = JObject.FromObject(Leg("BOM", "DEL", "2027-03-17", "BOM-noquote@rt.example", "noquote@rt.example"));
+            returnLeg["paymentDetail"]["passangers"] = new JArray();
+
+            var response = await _api.Client(Prirono).PostAsync("api/Booking/BookCombinedFlight", ApiFixture.Json(new { departureFlight = Leg("DEL", "BOM", "2027-03-10", "DEL-noquote@rt.example", "noquote@rt.example"), returnFlight = returnLeg }));
+
+            Assert.Equal(HttpStatusCode.NoContent, response.StatusCode);
+        }
+
+        [Fact]
         public async Task BookCombinedFlight_from_another_referer_answers_no_content()
         {
             var response = await _api.Client("https://www.selnovio.example/").PostAsync("api/Booking/BookCombinedFlight", ApiFixture.Json(new { departureFlight = Leg("DEL", "BOM", "2027-03-10", "T1", "x@rt.example") }));
