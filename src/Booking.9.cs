@@ -181,7 +181,7 @@ namespace BookingAPI.Controllers
 
                                 if (!string.IsNullOrEmpty(request.CRMId))
                                 {
-                                    _crmService.AddBookingNote(new BookingNotes
+                                    await _crmService.AddBookingNote(new BookingNotes
                                     {
                                         Note = $"Booking Attempt without actual payment",
                                         BookingId = Convert.ToInt32(request.CRMId),
@@ -208,7 +208,7 @@ namespace BookingAPI.Controllers
 
                                     if (!string.IsNullOrEmpty(request.CRMId))
                                     {
-                                        _crmService.AddBookingNote(new BookingNotes
+                                        await _crmService.AddBookingNote(new BookingNotes
                                         {
                                             Note = $"Booking Attempt without actual payment for Connex Pay",
                                             BookingId = Convert.ToInt32(request.CRMId),
@@ -380,7 +380,7 @@ namespace BookingAPI.Controllers
                                 }
                             }
 
-                            Task.Run(() =>
+                            await Task.Run(() =>
                             {
                                 _logger.LogInformation("BookFlight success, sending email started");
                                 SettingsRepository settingsRepository = new SettingsRepository();
@@ -426,7 +426,7 @@ namespace BookingAPI.Controllers
                                         }
                                     }
                                 }
-                            });
+                            }).ContinueWith(t => { if (t.IsFaulted) _logger.LogError(t.Exception, $"GenerateTicket => sending email or updating the trip PNRs failed for CRMID =>{crmId}"); });
                         }
 
                         await _crmService.AddBookingNote(Convert.ToInt32(crmId), request.Remarks);
@@ -442,7 +442,7 @@ namespace BookingAPI.Controllers
                 catch (Exception ex)
                 {
                     bookingResponse.IsBookingError = true;
-                    _logger.LogInformation($"Ticket generation failed with Error : {ex.Message} on TransactionID :{txnId} and Portal {portalId}");
+                    _logger.LogError(ex, $"Ticket generation failed with Error : {ex.Message} on TransactionID :{txnId} and Portal {portalId}");
                     return bookingResponse;
                 }
             }

@@ -53,9 +53,9 @@ namespace BookingAPI.Tests
             Assert.Equal("BANK-" + gateway, _api.Db(db => db.PaymentHistories.Single(x => x.BookingId == bookingId).PaymentReference));
             // The queued mail is quoted-printable: soft line breaks and '=' written as "=3D".
             Predicate<string> queued = x => x.Contains("To: email-queue@prirono.example") && x.Replace("=\r\n", "").Replace("=3D", "=") is var body && body.Contains($"\"email\":\"{email}\"") && body.Contains("booking-confirmation?pnr=" + pnr);
-            for (var i = 0; i < 50 && !Array.Exists(_api.Mails(), queued); i++) await Task.Delay(100);
+            // Both are done by the time GenerateTicket answers, and the answer holds the mail's confirmation link.
             Assert.Single(_api.Mails(), queued);
-            for (var i = 0; i < 50 && _api.Db(db => db.PnrHistories.Count(x => x.BookingId == bookingId)) < 3; i++) await Task.Delay(100);
+            Assert.Equal($"https://www.prirono.com/booking-confirmation?pnr={pnr}&portalId=50", answer.GetProperty("confirmationLink").GetString());
             // The booking's PNR, then each trip's through UpdateTripReturnPNR: the outbound one and the inbound airline PNR.
             var history = _api.Db(db => db.PnrHistories.Where(x => x.BookingId == bookingId).OrderBy(x => x.Id).Select(x => x.Pnr).ToList());
             Assert.Equal(3, history.Count);
