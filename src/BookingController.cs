@@ -169,6 +169,10 @@ namespace BookingAPI.Controllers
             catch (Exception e)
             {
                 _logger.LogInformation("Error => GetMultiSSR API and ERROR : " + e.Message);
+                return Ok(new PriceResponseModel
+                {
+                    Success = false
+                });
             }
             return Ok(priceResponse);
         }

@@ -61,6 +61,16 @@ namespace BookingAPI.Tests
             Assert.Empty(repriced["seats"]);
         }
 
+        [Fact]
+        public async Task GetMultiSSR_answers_no_success_when_a_supplier_s_part_fails()
+        {
+            // The Indigo request names no GDS, so its part fails after Amadeus answered.
+            var answer = await Post("GetMultiSSR", new { gdsRequest = Contract(9200), indigoRequest = new { trips = new object[0] } });
+
+            Assert.False((bool)answer["success"]);
+            Assert.Empty(answer["seats"]);
+        }
+
         [Theory]
         [InlineData("Amadeus", "Indigo", "AV303")]
         [InlineData("Indigo", "Amadeus", "AV101,AV202")]
