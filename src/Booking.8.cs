@@ -267,7 +267,7 @@ namespace BookingAPI.Controllers
             var data = JsonSerializer.Serialize(requestJson);
 
             // throw bad request if there is no data
-            if (data is null)
+            if (requestJson is null)
                 return BadRequest("Data is null");
             _logger.LogInformation(data);
             var booking = await _kiwiBroker.Confirm(data);

@@ -130,7 +130,7 @@ namespace BookingAPI.Controllers
             await page.SetContentAsync(html);
             pdfData = await page.PdfStreamAsync(new PdfOptions { Format = PuppeteerSharp.Media.PaperFormat.A4, PrintBackground = true });
             using var ms = new MemoryStream();
-            pdfData.CopyTo(ms);
+            using (pdfData) pdfData.CopyTo(ms);
             return ms.ToArray();
         }
 
@@ -160,7 +160,7 @@ namespace BookingAPI.Controllers
             var isSent = false;
             var isSuccess = await _connexPaySaleService.CancelSaleByID("508af094-9eda-41dc-aabd-ba953a3fa04c");
             isSent = isSuccess;
-            return true;
+            return isSent;
         }
     }
 }

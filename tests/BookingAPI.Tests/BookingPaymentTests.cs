@@ -180,9 +180,10 @@ namespace BookingAPI.Tests
         }
 
         [Fact]
-        public async Task SendTestEmail_answers_true()
+        public async Task SendTestEmail_answers_whether_the_sale_was_cancelled()
         {
-            Assert.True((await Post("SendTestEmail", new { })).GetBoolean());
+            // The fixed sale is none that ConnexPay holds.
+            Assert.False((await Post("SendTestEmail", new { })).GetBoolean());
         }
     }
 }
