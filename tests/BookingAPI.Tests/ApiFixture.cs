@@ -60,6 +60,9 @@ namespace BookingAPI.Tests
             return query(db);
         }
 
+        // A mail's text with its quoted-printable soft line breaks and "=3D" undone.
+        public static string Unfold(string mail) => mail.Replace("=\r\n", "").Replace("=3D", "=");
+
         public string[] Mails() => Directory.Exists(Outbox) ? Directory.GetFiles(Outbox, "*.eml").Select(File.ReadAllText).ToArray() : new string[0];
 
         protected override void Dispose(bool disposing)

@@ -51,8 +51,7 @@ namespace BookingAPI.Tests
             Assert.False(answer.GetProperty("isBookingError").GetBoolean());
             Assert.Equal(pnr, _api.Db(db => db.Bookings.Find(bookingId).Pnr));
             Assert.Equal("BANK-" + gateway, _api.Db(db => db.PaymentHistories.Single(x => x.BookingId == bookingId).PaymentReference));
-            // The queued mail is quoted-printable: soft line breaks and '=' written as "=3D".
-            Predicate<string> queued = x => x.Contains("To: email-queue@prirono.example") && x.Replace("=\r\n", "").Replace("=3D", "=") is var body && body.Contains($"\"email\":\"{email}\"") && body.Contains("booking-confirmation?pnr=" + pnr);
+            Predicate<string> queued = x => x.Contains("To: email-queue@prirono.example") && ApiFixture.Unfold(x) is var body && body.Contains($"\"email\":\"{email}\"") && body.Contains("booking-confirmation?pnr=" + pnr);
             // Both are done by the time GenerateTicket answers, and the answer holds the mail's confirmation link.
             Assert.Single(_api.Mails(), queued);
             Assert.Equal($"https://www.prirono.com/booking-confirmation?pnr={pnr}&portalId=50", answer.GetProperty("confirmationLink").GetString());

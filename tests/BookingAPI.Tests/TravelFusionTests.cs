@@ -72,8 +72,7 @@ namespace BookingAPI.Tests
             var response = await _api.Client(Prirono).PostAsync("api/Booking/ProcessBooking", ApiFixture.Json(request));
 
             Assert.Equal(HttpStatusCode.NoContent, response.StatusCode);
-            // The mail is quoted-printable: soft line breaks and '=' written as "=3D".
-            var mail = Assert.Single(_api.Mails().Select(x => x.Replace("=\r\n", "").Replace("=3D", "=")), x => x.Contains("Subject: Error in ProcessBooking") && x.Contains("'crm-106'"));
+            var mail = Assert.Single(_api.Mails().Select(ApiFixture.Unfold), x => x.Contains("Subject: Error in ProcessBooking") && x.Contains("'crm-106'"));
             var reference = Regex.Match(mail, "Booking reference: (TF[0-9]+)").Groups[1].Value;
             Assert.True(_api.Db(db => db.ProcessedBookings.Any(x => x.BookingReference == reference)));
         }
