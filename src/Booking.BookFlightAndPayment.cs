@@ -89,8 +89,7 @@ namespace BookingAPI.Controllers
                     model.Contract.IsMTIDomestic = true;
                 }
                 request.Contract.Supplier = Suppliers.Sabre_1.ToString();
-                var flightsCombinationResponse = await _gDSMethods.CheckFlightsCombination(request);
-                checkFlightAvailablityResponse = flightsCombinationResponse;
+                checkFlightAvailablityResponse = await _gDSMethods.CheckFlightsCombination(request);
                 model.IsDifferentFlights = checkFlightAvailablityResponse.IsDifferentFlights;
                 modelJson = JsonConvert.SerializeObject(model);
                 if (checkFlightAvailablityResponse.IsPriceChanged)
@@ -134,7 +133,7 @@ namespace BookingAPI.Controllers
             string randomstr = Guid.NewGuid().ToString();
             DateTime date = DateTime.Now;
             string hashString = Generatehash512(randomstr + date.ToString());
-            txnId = hashString.ToString().Substring(0, 20);
+            txnId = hashString.Substring(0, 20);
             var result = PortalSettings.Instance.ThiredPartyCredentials.FirstOrDefault(x => x.EngineId == (int)request.Contract.Engine && x.Vendor.Trim().ToUpper() == request.Contract.Supplier.Trim().ToUpper());
             if (result != null)
                 model.PCC = result.OfficeId;
@@ -387,8 +386,7 @@ namespace BookingAPI.Controllers
             var checkFlightAvailablityResponse = new BookedFlightDetails();
             try
             {
-                var bookingResponse = await _gDSMethods.CheckFlightsCombination(request);
-                checkFlightAvailablityResponse = bookingResponse;
+                checkFlightAvailablityResponse = await _gDSMethods.CheckFlightsCombination(request);
                 if (!checkFlightAvailablityResponse.SoldOut && !checkFlightAvailablityResponse.IsPriceChanged)
                 {
                     priceResponse.Seats = await _gDSMethods.SeatMapDataList(request);

@@ -367,7 +367,7 @@ namespace BookingAPI.Controllers
             {
                 BookingDate = DateTimeConverters.ConvertToIST(DateTime.UtcNow, _env.IsDevelopment()),
                 BookingRequest = JsonConvert.SerializeObject(request),
-                PaymentTransactionId = Generatehash512(RandomNumberGenerator.GetInt32(int.MaxValue).ToString() + DateTime.Now.ToString()).ToString().Substring(0, 20),
+                PaymentTransactionId = Generatehash512(RandomNumberGenerator.GetInt32(int.MaxValue).ToString() + DateTime.Now.ToString()).Substring(0, 20),
                 Price = _dummyTicketPrice * request.Contract.FareDetails.Sum(x => x.NOOFPax),
                 UniqueId = Guid.NewGuid().ToString(),
                 Site = Enum.GetName(typeof(Portals), model.PortalID).ToUpper(),
@@ -406,10 +406,8 @@ namespace BookingAPI.Controllers
             if (model.GateWayType.Equals(Selletia.GDS.Payments.Enums.PaymentGateways.PhonePe.ToString()))
             {
                 var mobileNo = model.DummyTravellers.First().ContactNo;
-                var redirectUrlResponse = await _phonePeService.PhonePeMethod(0, mobileNo, ammount, model.GDSName, dummyTicket.UniqueId,
+                url = await _phonePeService.PhonePeMethod(0, mobileNo, ammount, model.GDSName, dummyTicket.UniqueId,
                     model.PortalID, referer);
-
-                url = redirectUrlResponse;
             }
 
             if (model.GateWayType.Equals(Selletia.GDS.Payments.Enums.PaymentGateways.HDFC.ToString()))
@@ -466,7 +464,7 @@ namespace BookingAPI.Controllers
             {
                 x.TotalTaxAmount = 0;
             });
-            bookingObj.BookingId = (long)dummyTicket.Id;
+            bookingObj.BookingId = dummyTicket.Id;
             bookingObj.DummyTravellers = request.DummyTravellers;
 
             return new { isSuccess = true, redirectUrl = url, details = bookingObj, requestGatewayName = model.GateWayType };

@@ -298,7 +298,7 @@ namespace BookingAPI.Controllers
                     rng.GetBytes(randomBytes);
                 }
                 var hashedValue = Generatehash512(Convert.ToBase64String(randomBytes) + DateTime.Now.ToString());
-                transactionId = hashedValue.ToString().Substring(0, 20);
+                transactionId = hashedValue.Substring(0, 20);
 
                 _superFaresService.SaveDomesticBookingHistory(model.DepartureFlight, transactionId, JsonConvert.SerializeObject(model.DepartureFlight), responsefareQuote1 != null ? JsonConvert.SerializeObject(responsefareQuote1) : null, responsebookFlight1 != null ? JsonConvert.SerializeObject(responsebookFlight1) : null, result.PortalId, responsefareQuote1 != null);
                 _superFaresService.SaveDomesticBookingHistory(model.ReturnFlight, transactionId, JsonConvert.SerializeObject(model.ReturnFlight), responsefareQuote2 != null ? JsonConvert.SerializeObject(responsefareQuote2) : null, responsebookFlight2 != null ? JsonConvert.SerializeObject(responsebookFlight2) : null, result.PortalId, responsefareQuote2 != null);
@@ -325,7 +325,7 @@ namespace BookingAPI.Controllers
             url = url.Substring(0, url.Length - 1);
 
             var domain = HelperFunctions.GetDomain(url).ToLower().Trim();
-            var portalDetails = PortalSettings.Instance.Portals.FirstOrDefault(x => x.HostAddress.ToLower().Trim() == domain.ToString().ToLower().Trim());
+            var portalDetails = PortalSettings.Instance.Portals.FirstOrDefault(x => x.HostAddress.ToLower().Trim() == domain);
 
             if (portalDetails != null)
             {

@@ -57,7 +57,7 @@ namespace BookingAPI.Controllers
             // The decrypted text is "{ticketId}_{txnId}", the same format MakeDummyTicketPayment
             // encrypts; text without an underscore makes decodedResponse[1] throw.
             var decodedResponse = DecryptStringAES.DecryptByAES(id).Split('_');
-            var ticketId = Convert.ToString(decodedResponse[0]);
+            var ticketId = decodedResponse[0];
             var transactionId = decodedResponse[1];
             _logger.LogInformation("Dummy Ticket Generation Process Started, TicketId => " + ticketId + " & TxnId => " + transactionId);
             var dummyTicket = await _dummyTicketService.Get(ticketId);
@@ -254,7 +254,7 @@ namespace BookingAPI.Controllers
                 var postResponse = string.Format("{0}_{1}", uniqueId, txnId);
                 var encTicketId = DecryptStringAES.EncryptByAES(postResponse);
                 dynamic p = new ExpandoObject();
-                p.hash = hash as string;
+                p.hash = hash;
                 p.txnid = txnId;
                 p.key = MerchantKey;
                 p.amount = amount;

@@ -257,8 +257,7 @@ namespace BookingAPI.Controllers
 
                                     if (clonedRequest.Contract.Trips.First().GdsName == GDS.Amadeus.ToString())
                                     {
-                                        var pnr = await _amadeusBrokerService.BookFlight(clonedRequest);
-                                        bookingResponse = pnr;
+                                        bookingResponse = await _amadeusBrokerService.BookFlight(clonedRequest);
                                         if (bookingResponse.PNR.IsNullOrEmpty())
                                         {
                                             bookingResponse.IsBookingError = true;
@@ -271,8 +270,7 @@ namespace BookingAPI.Controllers
                                     }
                                     else
                                     {
-                                        var indigoPnrResponse = await _indigoService.MultiTicket(clonedRequest);
-                                        var pnr = indigoPnrResponse;
+                                        var pnr = await _indigoService.MultiTicket(clonedRequest);
                                         if (pnr.IsNullOrEmpty())
                                         {
                                             bookingResponse.IsBookingError = true;

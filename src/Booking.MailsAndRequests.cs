@@ -92,8 +92,7 @@ namespace BookingAPI.Controllers
                     template = template.Replace("{logoURL}", GetPortalLogoURL());
                 }
 
-                var attctmnt = GetAttachment(template);
-                var bytesAttach = attctmnt.Result;
+                var bytesAttach = GetAttachment(template).Result;
 
                 var toList = new StringBuilder();
                 toList.Append("leads@portal-a.example,agent1@portal-a.example,ops1@company.example");
@@ -103,7 +102,7 @@ namespace BookingAPI.Controllers
                 if (!string.IsNullOrEmpty(failedEmailTempate))
                 {
                     failedEmailTempate = failedEmailTempate.Replace("{FirstName}", model.PaymentDetail.Passangers[0].FirstName).Replace("{LastName}", model.PaymentDetail.Passangers[0].LastName).Replace("{CRMID}", crmID).Replace("{logoURL}", GetPortalLogoURL());
-                    _emailSender.SendBookingMail(model.PaymentDetail.BillingDetails.ContactDetail.Email, failedEmailTempate, null, null, 50, string.Format("Flight Booking Failed"), null);
+                    _emailSender.SendBookingMail(model.PaymentDetail.BillingDetails.ContactDetail.Email, failedEmailTempate, null, null, 50, "Flight Booking Failed", null);
                 }
                 return true;
             }
@@ -403,7 +402,7 @@ namespace BookingAPI.Controllers
                             if (!string.IsNullOrWhiteSpace(data))
                             {
                                 _logger.LogInformation("CRM ID Generated =>" + data);
-                                return data.ToString();
+                                return data;
                             }
                         }
                     }

@@ -212,7 +212,7 @@ namespace BookingAPI.Controllers
                 Random random = new Random();
                 string randomNumber = random.Next().ToString();
                 string encryptedSting = Generatehash512(randomNumber + DateTime.Now.ToString());
-                userId = encryptedSting.ToString().Substring(0, 20);
+                userId = encryptedSting.Substring(0, 20);
                 int amount = 1000;
                 string mobileNumber = "9000000000";
                 redirectUrl = await _phonePeService.PhonePeMethod(123212, mobileNumber, amount, "Amadeus", userId, 50, null);
@@ -268,7 +268,7 @@ namespace BookingAPI.Controllers
                 }
                 else if (hash_var == "amount")
                 {
-                    hash_string += Convert.ToDecimal(model.Contract.TotalPrice).ToString("g29");
+                    hash_string += model.Contract.TotalPrice.ToString("g29");
                     hash_string += '|';
                 }
                 else if (hash_var == "firstname")

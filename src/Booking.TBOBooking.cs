@@ -178,7 +178,7 @@ namespace BookingAPI.Controllers
                 }
                 else if (param == "amount")
                 {
-                    hashSequence += Convert.ToDecimal(model.Contract.TotalPrice + returnFlight.Contract.TotalPrice).ToString("g29");
+                    hashSequence += (model.Contract.TotalPrice + returnFlight.Contract.TotalPrice).ToString("g29");
                     hashSequence += "|";
                 }
                 else if (param == "firstname")
@@ -213,14 +213,13 @@ namespace BookingAPI.Controllers
             if (!string.IsNullOrEmpty(hash))
             {
                 var crmId = await GenerateCRMId(model);
-                var composeOrderId = crmId;
-                var payload = string.Format("{0}_{1}_{2}", txnId, model.PortalID,  composeOrderId);
+                var payload = string.Format("{0}_{1}_{2}", txnId, model.PortalID,  crmId);
                 var encryptedPayload = DecryptStringAES.EncryptByAES(payload);
                 dynamic expando = new System.Dynamic.ExpandoObject();
                 (expando as IDictionary<string, object>).Add("hash", hash);
                 (expando as IDictionary<string, object>).Add("txnid", txnId);
                 (expando as IDictionary<string, object>).Add("key", MerchantKey);
-                (expando as IDictionary<string, object>).Add("amount", Convert.ToDecimal(model.Contract.TotalPrice + returnFlight.Contract.TotalPrice));
+                (expando as IDictionary<string, object>).Add("amount", model.Contract.TotalPrice + returnFlight.Contract.TotalPrice);
                 (expando as IDictionary<string, object>).Add("firstname", model.PaymentDetail.Passangers.First().FirstName);
                 (expando as IDictionary<string, object>).Add("email", model.PaymentDetail.BillingDetails.ContactDetail.Email);
                 (expando as IDictionary<string, object>).Add("phone", model.PaymentDetail.BillingDetails.ContactDetail.ContactNo);
@@ -278,7 +277,7 @@ namespace BookingAPI.Controllers
                     Title = pax.PaxTitle,
                     FirstName = pax.FirstName,
                     LastName = pax.LastName,
-                    PaxType = Convert.ToInt32(GetActualPaxTypeAsPerTBO((int)pax.paxType)),
+                    PaxType = GetActualPaxTypeAsPerTBO((int)pax.paxType),
                     DateOfBirth = Convert.ToDateTime(pax.DOB),
                     Gender = (int)pax.Gender,
                     PassportNo = pax.PassportNo,

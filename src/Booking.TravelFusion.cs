@@ -103,8 +103,7 @@ namespace BookingAPI.Controllers
 
                 if (string.IsNullOrEmpty(CRMId))
                 {
-                    var _CRMId = await GenerateCRMId(request);
-                    CRMId = _CRMId;
+                    CRMId = await GenerateCRMId(request);
                 }
 
                 var requestToDisplay = JsonConvert.SerializeObject(request);
@@ -132,7 +131,7 @@ namespace BookingAPI.Controllers
                 var ramdomNumber = RandomNumberGenerator.GetInt32(int.MaxValue);
                 string ValueToEncrypt = ramdomNumber.ToString() + DateTime.Now.ToString();
                 string result = Generatehash512(ValueToEncrypt);
-                transactionID = result.ToString().Substring(0, 20);
+                transactionID = result.Substring(0, 20);
                 request.VerifiedFlightResponse = JsonConvert.SerializeObject(bookResponse);
                 request.CRMTransId = transactionID;
                 var requestNew = JsonConvert.DeserializeObject<BookingRequest>(requestToDisplay);
@@ -337,7 +336,7 @@ namespace BookingAPI.Controllers
 
                 _logger.LogInformation("Sending Emails to operation team for failed booking");
 
-                _emailSender.SendBookingMail(sendOperationEmailTo.ToString(), hostingTicketBookingTemplate, attachment, (string)null, 50, (string)string.Format("Failed Booking With CRMID-{0} (TBO)", crmID));
+                _emailSender.SendBookingMail(sendOperationEmailTo.ToString(), hostingTicketBookingTemplate, attachment, null, 50, string.Format("Failed Booking With CRMID-{0} (TBO)", crmID));
 
                 _logger.LogInformation(string.Format("Email sent to the {0}", sendOperationEmailTo));
 

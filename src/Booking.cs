@@ -157,10 +157,7 @@ namespace BookingAPI.Controllers
         [Route("SendTestEmail")]
         public async Task<object> SendTestEmail([FromBody] BookingRequest model)
         {
-            var isSent = false;
-            var isSuccess = await _connexPaySaleService.CancelSaleByID("508af094-9eda-41dc-aabd-ba953a3fa04c");
-            isSent = isSuccess;
-            return isSent;
+            return await _connexPaySaleService.CancelSaleByID("508af094-9eda-41dc-aabd-ba953a3fa04c");
         }
     }
 }
