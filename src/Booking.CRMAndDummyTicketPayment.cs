@@ -85,15 +85,15 @@ namespace BookingAPI.Controllers
                     else
                     {
                         string expDate = model.PaymentDetail.CardDetails.EXPDate; //MM/YY
-                        string compAddress = string.Empty;
+                        string cardDate = string.Empty;
                         if (!string.IsNullOrWhiteSpace(expDate))
                         {
                             var spltDate = expDate.Split('/');
-                            compAddress = string.Format("{0}-{1}", "20" + spltDate[1], spltDate[0]);
+                            cardDate = string.Format("{0}-{1}", "20" + spltDate[1], spltDate[0]);
                         }
                         urlParameters.Append($"&card[amount]={model.Contract.TotalPrice}");
                         urlParameters.Append("&card[card_no]=" + EncodeQueryValue(model.PaymentDetail.CardDetails.CardNo));
-                        urlParameters.Append("&card[expiry]=" + EncodeQueryValue(compAddress));
+                        urlParameters.Append("&card[expiry]=" + EncodeQueryValue(cardDate));
                         urlParameters.Append("&card[cvv]=" + EncodeQueryValue(model.PaymentDetail.CardDetails.CVV));
                         urlParameters.Append("&card[add][cardholdername]=" + EncodeQueryValue(model.PaymentDetail.CardDetails.CardHolderName));
                         urlParameters.Append("&card[add][city]=" + EncodeQueryValue(model.PaymentDetail.BillingDetails.City));
@@ -144,7 +144,7 @@ namespace BookingAPI.Controllers
                     //Start CRM Code
                     var referer = HttpContext.Request.Headers["referer"].ToString();
                     referer = referer.TrimEnd('/');
-                    var uriString = HelperFunctions.GetDomain(referer);
+                    var domain = HelperFunctions.GetDomain(referer);
 
 
                     string process = GetProcess(model.PortalID);
@@ -156,7 +156,7 @@ namespace BookingAPI.Controllers
                     urlParameters.Append("&name=" + EncodeQueryValue(model.PaymentDetail.Passangers.First().FirstName));
                     urlParameters.Append("&email=" + EncodeQueryValue(model.PaymentDetail.BillingDetails.ContactDetail.Email));
                     urlParameters.Append("&mobile=" + EncodeQueryValue(model.PaymentDetail.BillingDetails.ContactDetail.ContactNo));
-                    urlParameters.Append("&referer=" + EncodeQueryValue(uriString.ToLower().Trim()));
+                    urlParameters.Append("&referer=" + EncodeQueryValue(domain.ToLower().Trim()));
 
                     var adults = model.Contract.FareDetails.FirstOrDefault(x => x.PaxType == PaxType.Adult);
                     var childs = model.Contract.FareDetails.FirstOrDefault(x => x.PaxType == PaxType.Child);

@@ -411,8 +411,8 @@ namespace BookingAPI.Controllers
                                     {
                                         if (request.Contract.TripType == FlightTripType.Return && trip.ListOfFlight.First().FlightSeqNo == 2)
                                         {
-                                            var camClone = JsonConvert.DeserializeObject<ServiceUtility.Cancellation>(JsonConvert.SerializeObject(bookingResponse.Cancellation));
-                                            this.UpdateTripReturnPNR(crmId, bookingResponse.Contract, request.PaymentDetail, bookingResponse, request, camClone.Trip.Where(x => x.TripType == "I").First().AirlinePNR, request.PortalID, request.CRMId, request.TripID);
+                                            var cancellationClone = JsonConvert.DeserializeObject<ServiceUtility.Cancellation>(JsonConvert.SerializeObject(bookingResponse.Cancellation));
+                                            this.UpdateTripReturnPNR(crmId, bookingResponse.Contract, request.PaymentDetail, bookingResponse, request, cancellationClone.Trip.Where(x => x.TripType == "I").First().AirlinePNR, request.PortalID, request.CRMId, request.TripID);
                                         }
                                         else if (trip.ListOfFlight.First().FlightSeqNo == 1 && request.Contract.Trips.Count > 1)
                                         {

@@ -211,8 +211,8 @@ namespace BookingAPI.Controllers
                 string userId = string.Empty;
                 Random random = new Random();
                 string randomNumber = random.Next().ToString();
-                string encryptedSting = Generatehash512(randomNumber + DateTime.Now.ToString());
-                userId = encryptedSting.Substring(0, 20);
+                string hashString = Generatehash512(randomNumber + DateTime.Now.ToString());
+                userId = hashString.Substring(0, 20);
                 int amount = 1000;
                 string mobileNumber = "9000000000";
                 redirectUrl = await _phonePeService.PhonePeMethod(123212, mobileNumber, amount, "Amadeus", userId, 50, null);
@@ -301,14 +301,14 @@ namespace BookingAPI.Controllers
             // Generating plain text which will be passed to the generatehash function
             hash_string += Salt;
 
-            string json = Generatehash512(hash_string).ToLower();
+            string hash = Generatehash512(hash_string).ToLower();
 
-            if (!string.IsNullOrEmpty(json))
+            if (!string.IsNullOrEmpty(hash))
             {
                 string bookingSuccess = $"{txnId.Trim()}_{model.PortalID}_{crmId.Trim()}_{PaymentGateways.PayU}";
                 string successUrl = DecryptStringAES.EncryptByAES(bookingSuccess);
                 dynamic payload = new ExpandoObject();
-                payload.hash = json;
+                payload.hash = hash;
                 payload.txnid = txnId;
                 payload.key = MerchantKey;
                 payload.amount = model.Contract.TotalPrice;

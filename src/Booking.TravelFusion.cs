@@ -129,8 +129,8 @@ namespace BookingAPI.Controllers
                 #region : Save initial booking before payment...
                 var transactionID = string.Empty;
                 var ramdomNumber = RandomNumberGenerator.GetInt32(int.MaxValue);
-                string ValueToEncrypt = ramdomNumber.ToString() + DateTime.Now.ToString();
-                string result = Generatehash512(ValueToEncrypt);
+                string valueToHash = ramdomNumber.ToString() + DateTime.Now.ToString();
+                string result = Generatehash512(valueToHash);
                 transactionID = result.Substring(0, 20);
                 request.VerifiedFlightResponse = JsonConvert.SerializeObject(bookResponse);
                 request.CRMTransId = transactionID;
@@ -228,15 +228,15 @@ namespace BookingAPI.Controllers
             {
                 bool isTwoWay = true;
                 string filePath = Path.Combine(_env.ContentRootPath, $"wwwroot/EmailTemplates/{"TicketBookingTemplateRoundTripDomestic"}.html");
-                string hostingTicketBookingTemplate = System.IO.File.ReadAllText(filePath);
+                string ticketBookingTemplate = System.IO.File.ReadAllText(filePath);
 
-                string wortingTicketBookingTemplatefile = Path.Combine(_env.ContentRootPath, $"wwwroot/EmailTemplates/{"FailedTicketBookingTemplate"}.html");
-                string wortingTicketBookingTemplate = System.IO.File.ReadAllText(wortingTicketBookingTemplatefile);
+                string failedTicketBookingTemplateFile = Path.Combine(_env.ContentRootPath, $"wwwroot/EmailTemplates/{"FailedTicketBookingTemplate"}.html");
+                string failedTicketBookingTemplate = System.IO.File.ReadAllText(failedTicketBookingTemplateFile);
                 var firstFlight = model.Contract.Trips[0].ListOfFlight.First();
 
 
                 #region :
-                if (!string.IsNullOrEmpty(hostingTicketBookingTemplate))
+                if (!string.IsNullOrEmpty(ticketBookingTemplate))
                 {
                     var lastFlight = model.Contract.Trips[0].ListOfFlight.Last();
                     if (isTwoWay)
@@ -245,19 +245,19 @@ namespace BookingAPI.Controllers
                         var returnfirstFlight = returnModel.Contract.Trips[0].ListOfFlight.First();
                         var returnlastFlight = returnModel.Contract.Trips[0].ListOfFlight.Last();
 
-                        hostingTicketBookingTemplate = hostingTicketBookingTemplate.Replace("{returnfromcity}", WebUtility.HtmlEncode(returnfirstFlight.AirportFromCity))
+                        ticketBookingTemplate = ticketBookingTemplate.Replace("{returnfromcity}", WebUtility.HtmlEncode(returnfirstFlight.AirportFromCity))
                                                     .Replace("{returnfromcode}", WebUtility.HtmlEncode(returnfirstFlight.FromCode))
                                                     .Replace("{returnfromairportname}", WebUtility.HtmlEncode(returnfirstFlight.FromAirportName))
                                                     .Replace("{returndepartdate}", GetFormattedDateTime(returnfirstFlight.DepartureDate, returnfirstFlight.DepartureTime));
 
 
-                        hostingTicketBookingTemplate = hostingTicketBookingTemplate.Replace("{returntotaltriptime}", GetFormattedTime(returnModel.Contract.Trips[0].TotalTripTime))
+                        ticketBookingTemplate = ticketBookingTemplate.Replace("{returntotaltriptime}", GetFormattedTime(returnModel.Contract.Trips[0].TotalTripTime))
                                                     .Replace("{returntocity}", WebUtility.HtmlEncode(returnlastFlight.AirportToCity))
                                                     .Replace("{returntocode}", WebUtility.HtmlEncode(returnlastFlight.ToCode))
                                                     .Replace("{returntoairportname}", WebUtility.HtmlEncode(returnlastFlight.ToAirportName))
                                                     .Replace("{returnarrivaldate}", GetFormattedDateTime(returnlastFlight.ArrivalDate, returnlastFlight.ArrivalTime));
 
-                        hostingTicketBookingTemplate = hostingTicketBookingTemplate.Replace("{returnmarketingCarrier}", !string.IsNullOrWhiteSpace(returnfirstFlight.MarketingCarrier) ? WebUtility.HtmlEncode(returnfirstFlight.MarketingCarrier.Trim()) : "")
+                        ticketBookingTemplate = ticketBookingTemplate.Replace("{returnmarketingCarrier}", !string.IsNullOrWhiteSpace(returnfirstFlight.MarketingCarrier) ? WebUtility.HtmlEncode(returnfirstFlight.MarketingCarrier.Trim()) : "")
                                                     .Replace("{returnairlineName}", WebUtility.HtmlEncode(returnfirstFlight.AirlineName))
                                                     .Replace("{returnairlineCode}", WebUtility.HtmlEncode(returnfirstFlight.MarketingCarrier))
                                                     .Replace("{returnflightNumber}", WebUtility.HtmlEncode(returnfirstFlight.FlightNumber))
@@ -268,7 +268,7 @@ namespace BookingAPI.Controllers
                     var fareDetailsForAdults = model.Contract.FareDetails.FirstOrDefault(x => x.PaxType == PaxType.Adult);
                     var fareDetailsForChilds = model.Contract.FareDetails.FirstOrDefault(x => x.PaxType == PaxType.Child);
                     var fareDetailsForInfant = model.Contract.FareDetails.FirstOrDefault(x => x.PaxType == PaxType.Infant);
-                    hostingTicketBookingTemplate = hostingTicketBookingTemplate.Replace("{pnr}", "N/A")
+                    ticketBookingTemplate = ticketBookingTemplate.Replace("{pnr}", "N/A")
                                                 .Replace("{transactionid}", transactionId.ToString())
                                                 .Replace("{passangername}", WebUtility.HtmlEncode(model.PaymentDetail.Passangers.First().FirstName + " " + model.PaymentDetail.Passangers.First().LastName))
                                                 .Replace("{fromcity}", WebUtility.HtmlEncode(firstFlight.AirportFromCity))
@@ -276,7 +276,7 @@ namespace BookingAPI.Controllers
                                                 .Replace("{fromairportname}", WebUtility.HtmlEncode(firstFlight.FromAirportName))
                                                 .Replace("{departdate}", GetFormattedDateTime(firstFlight.DepartureDate, firstFlight.DepartureTime));
 
-                    hostingTicketBookingTemplate = hostingTicketBookingTemplate.Replace("{totaltriptime}", GetFormattedTime(model.Contract.TotalTravelTime))
+                    ticketBookingTemplate = ticketBookingTemplate.Replace("{totaltriptime}", GetFormattedTime(model.Contract.TotalTravelTime))
                                                 .Replace("{tocity}", WebUtility.HtmlEncode(lastFlight.AirportToCity))
                                                 .Replace("{tocode}", WebUtility.HtmlEncode(lastFlight.ToCode))
                                                 .Replace("{toairportname}", WebUtility.HtmlEncode(lastFlight.ToAirportName))
@@ -311,22 +311,22 @@ namespace BookingAPI.Controllers
                         count++;
 
                     }
-                    hostingTicketBookingTemplate = hostingTicketBookingTemplate.Replace("{passangers}", sbPassangers.ToString());
-                    hostingTicketBookingTemplate = hostingTicketBookingTemplate.Replace("{returnpassangers}", sbReturnPassangers.ToString());
-                    hostingTicketBookingTemplate = hostingTicketBookingTemplate.Replace("{marketingCarrier}", !string.IsNullOrEmpty(firstFlight.MarketingCarrier) ? WebUtility.HtmlEncode(firstFlight.MarketingCarrier.Trim()) : "")
+                    ticketBookingTemplate = ticketBookingTemplate.Replace("{passangers}", sbPassangers.ToString());
+                    ticketBookingTemplate = ticketBookingTemplate.Replace("{returnpassangers}", sbReturnPassangers.ToString());
+                    ticketBookingTemplate = ticketBookingTemplate.Replace("{marketingCarrier}", !string.IsNullOrEmpty(firstFlight.MarketingCarrier) ? WebUtility.HtmlEncode(firstFlight.MarketingCarrier.Trim()) : "")
                                                 .Replace("{airlineName}", WebUtility.HtmlEncode(firstFlight.AirlineName))
                                                 .Replace("{classOfService}", WebUtility.HtmlEncode(firstFlight.ClassOfService))
                                                 .Replace("{airlineCode}", WebUtility.HtmlEncode(firstFlight.MarketingCarrier))
                                                 .Replace("{flightNumber}", WebUtility.HtmlEncode(firstFlight.FlightNumber));
 
-                    hostingTicketBookingTemplate = hostingTicketBookingTemplate.Replace("{originTerminal}", !string.IsNullOrEmpty(firstFlight.OriginTerminal) ? "Terminal" + WebUtility.HtmlEncode(firstFlight.OriginTerminal) : string.Empty)
+                    ticketBookingTemplate = ticketBookingTemplate.Replace("{originTerminal}", !string.IsNullOrEmpty(firstFlight.OriginTerminal) ? "Terminal" + WebUtility.HtmlEncode(firstFlight.OriginTerminal) : string.Empty)
                                                     .Replace("{destinationTerminal}", !string.IsNullOrEmpty(firstFlight.DestinationTerminal) ? "Terminal" + WebUtility.HtmlEncode(firstFlight.DestinationTerminal) : string.Empty);
 
 
-                    hostingTicketBookingTemplate = hostingTicketBookingTemplate.Replace("{logoURL}", GetPortalLogoURL());
+                    ticketBookingTemplate = ticketBookingTemplate.Replace("{logoURL}", GetPortalLogoURL());
                 }
 
-                var attachment = GetAttachment(hostingTicketBookingTemplate).Result;
+                var attachment = GetAttachment(ticketBookingTemplate).Result;
 
 
 
@@ -336,21 +336,21 @@ namespace BookingAPI.Controllers
 
                 _logger.LogInformation("Sending Emails to operation team for failed booking");
 
-                _emailSender.SendBookingMail(sendOperationEmailTo.ToString(), hostingTicketBookingTemplate, attachment, null, 50, string.Format("Failed Booking With CRMID-{0} (TBO)", crmID));
+                _emailSender.SendBookingMail(sendOperationEmailTo.ToString(), ticketBookingTemplate, attachment, null, 50, string.Format("Failed Booking With CRMID-{0} (TBO)", crmID));
 
                 _logger.LogInformation(string.Format("Email sent to the {0}", sendOperationEmailTo));
 
                 #endregion:
 
                 #region :Send email to customer....
-                if (!string.IsNullOrEmpty(wortingTicketBookingTemplate))
+                if (!string.IsNullOrEmpty(failedTicketBookingTemplate))
                 {
-                    wortingTicketBookingTemplate = wortingTicketBookingTemplate.Replace("{FirstName}", WebUtility.HtmlEncode(model.PaymentDetail.Passangers[0].FirstName))
+                    failedTicketBookingTemplate = failedTicketBookingTemplate.Replace("{FirstName}", WebUtility.HtmlEncode(model.PaymentDetail.Passangers[0].FirstName))
                                                 .Replace("{LastName}", WebUtility.HtmlEncode(model.PaymentDetail.Passangers[0].LastName))
                                                 .Replace("{CRMID}", WebUtility.HtmlEncode(crmID))
                                                 .Replace("{logoURL}", GetPortalLogoURL()); ;
                     _emailSender.SendBookingMail(model.PaymentDetail.BillingDetails.ContactDetail.Email,
-                        wortingTicketBookingTemplate, null, null, 50, "Flight Booking Failed");
+                        failedTicketBookingTemplate, null, null, 50, "Flight Booking Failed");
                 }
                 #endregion:
 
