@@ -85,7 +85,7 @@ namespace BookingAPI.Controllers
                         bookingResponse.BookingDateTime = DateTimeConverters.ConvertToEST(DateTime.UtcNow, _env.IsDevelopment());
                         bookingResponse.CellCountryCode = request.PaymentDetail?.BillingDetails?.CellCountryCode;
                         var portalVendorDetail = HelperFunctions.GetVenderDetailByPortal(int.Parse(portalId));
-                        request.Contract.Engine = (portalVendorDetail != null) ? (EngineType)Enum.Parse(typeof(EngineType), portalVendorDetail.EngineId.ToString()) : default(EngineType); ;
+                        request.Contract.Engine = (portalVendorDetail != null) ? (EngineType)Enum.Parse(typeof(EngineType), portalVendorDetail.EngineId.ToString()) : default(EngineType);
                         request.Contract.Supplier = (portalVendorDetail != null) ? portalVendorDetail.Vender : "";
                         request.PortalID = int.Parse(portalId);
                         request.CRMId = crmId;

@@ -170,7 +170,7 @@ namespace BookingAPI.Controllers
                         {
                             new TermsRouterTax(){Amount=(decimal)request.BaggageTotal, Name="Luggage surcharge"}
                         };
-                        request.Contract.TotalPrice = request.Contract.TotalPrice += (decimal)request.BaggageTotal;
+                        request.Contract.TotalPrice += (decimal)request.BaggageTotal;
                         bookResponse.Contract = request.Contract;
                     }
                     #endregion
@@ -348,7 +348,7 @@ namespace BookingAPI.Controllers
                     failedTicketBookingTemplate = failedTicketBookingTemplate.Replace("{FirstName}", WebUtility.HtmlEncode(model.PaymentDetail.Passangers[0].FirstName))
                                                 .Replace("{LastName}", WebUtility.HtmlEncode(model.PaymentDetail.Passangers[0].LastName))
                                                 .Replace("{CRMID}", WebUtility.HtmlEncode(crmID))
-                                                .Replace("{logoURL}", GetPortalLogoURL()); ;
+                                                .Replace("{logoURL}", GetPortalLogoURL());
                     _emailSender.SendBookingMail(model.PaymentDetail.BillingDetails.ContactDetail.Email,
                         failedTicketBookingTemplate, null, null, 50, "Flight Booking Failed");
                 }
