@@ -190,10 +190,10 @@ namespace BookingAPI.Controllers
                 "key","txnid","amount","productinfo","firstname","email",
                 "udf1","udf2","udf3","udf4","udf5","udf6","udf7","udf8","udf9","udf10"
             };
-            // The charge is DummyTicketPrice (500) per passenger summed over all fare details, so two fare lines with
-            // 2 and 1 passengers give 1500; the same integer goes into the hash and into p.amount,
-            // so both must change together.
-            int amount = (int)(_dummyTicketPrice * model.Contract.FareDetails.Sum(x => x.NOOFPax));
+            // The charge is the ticket's price: DummyTicketPrice (500) per passenger summed over all fare
+            // details, so two fare lines with 2 and 1 passengers give 1500; the same integer goes into
+            // the hash and into p.amount, so both must change together.
+            int amount = (int)bookingPrice;
 
             hashVarsSeq = string.Empty;
 
